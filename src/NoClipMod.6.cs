@@ -1,9 +1,7 @@
 using BoneLib;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.Injection;
 using Il2CppSLZ.Marrow;
 using MelonLoader;
-using MelonLoader.Utils;
 using System;
 using UnityEngine;
 

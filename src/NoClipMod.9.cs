@@ -1,8 +1,6 @@
 using MelonLoader;
 using UnityEngine;
-using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppSLZ.Marrow.Data;
 
 namespace NoClipMod
 {

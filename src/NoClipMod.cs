@@ -4,6 +4,8 @@ using Il2CppSLZ.Marrow;
 using BoneLib;
 using SceneManager = UnityEngine.SceneManagement.SceneManager;
 
+[assembly: MelonInfo(typeof(NoClipMod.NoClipMod), "NoClip V4", "4.0.0", "NoClipMod")]
+
 namespace NoClipMod
 {
     public partial class NoClipMod : MelonMod
