@@ -430,6 +430,10 @@ namespace NoClipMod
             bool groundElevated = false;
             float pendingJumpPlatformHeight = 0f;
             float pendingJumpPlatformTolerance = 0f;
+            // With Map Always On the map is also sampled in steps where the probes hit, so its
+            // smoothed samples are current when a miss comes; a miss samples it below.
+            if (hasGround && squareGroundMapEnabled && squareGroundMapAlwaysOn)
+                UpdateSquareGroundMap(feetTransform.position);
             // The square map is a fallback only when the direct probes fail. Its support has no
             // collider, so the collider is cleared to keep collider comparisons below from
             // treating it as the same or a different object.
