@@ -18,7 +18,7 @@ namespace Host
     public class Game
     {
         public const float FrameStep = 1f / 90f;
-        public const float FixedStep = 0.02f;
+        public const float FixedStep = 1f / 90f;
         public const float WalkSpeed = 2f;
         public const int PlayerLayer = 8;
 
