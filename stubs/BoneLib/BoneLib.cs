@@ -94,28 +94,26 @@ namespace BoneLib.BoneMenu
 
     public class FloatElement : Element
     {
+        private readonly float increment, minValue, maxValue;
         private readonly Action<float> callback;
 
         public FloatElement(string name, Color color, float value, float increment, float min, float max, Action<float> callback)
             : base(name, color)
         {
             Value = value;
-            Increment = increment;
-            MinValue = min;
-            MaxValue = max;
+            this.increment = increment;
+            minValue = min;
+            maxValue = max;
             this.callback = callback;
         }
 
         public float Value { get; private set; }
-        public float Increment { get; }
-        public float MinValue { get; }
-        public float MaxValue { get; }
         public override string DisplayValue => Value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
 
         /// <summary>Steps up (+1) or down (-1) by the increment, within [min, max], and calls back.</summary>
         public void Step(int direction)
         {
-            Value = Mathf.Clamp(Value + Increment * Math.Sign(direction), MinValue, MaxValue);
+            Value = Mathf.Clamp(Value + increment * Math.Sign(direction), minValue, maxValue);
             callback?.Invoke(Value);
         }
     }

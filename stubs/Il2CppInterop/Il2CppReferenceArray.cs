@@ -10,10 +10,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
         public static implicit operator Il2CppReferenceArray<T>(T[] array) => new Il2CppReferenceArray<T>(array);
 
-        public T this[int index]
-        {
-            get => Array[index];
-            set => Array[index] = value;
-        }
+        public T this[int index] => Array[index];
     }
 }

@@ -63,7 +63,7 @@ namespace MelonLoader
         /// <summary>The UserData folder; the file is MelonPreferences.cfg inside it.</summary>
         public static string UserDataDirectory { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "UserData");
 
-        public static string FilePath => Path.Combine(UserDataDirectory, "MelonPreferences.cfg");
+        private static string FilePath => Path.Combine(UserDataDirectory, "MelonPreferences.cfg");
 
         /// <summary>Forgets the categories of an earlier run.</summary>
         public static void Reset(string userDataDirectory)
