@@ -59,7 +59,7 @@ namespace Host
         public string Hud { get; private set; } = "";
 
         public Transform Feet => Player.PhysicsRig.feet.transform;
-        public Rigidbody Body => Player.PhysicsRig.GetComponent<Rigidbody>();
+        private Rigidbody Body => Player.PhysicsRig.GetComponent<Rigidbody>();
         public Collider[] RigColliders => Player.PhysicsRig.GetComponentsInChildren<Collider>(true);
 
         /// <summary>Runs one command line; false once the game has quit.</summary>
@@ -101,7 +101,7 @@ namespace Host
             return true;
         }
 
-        public void Wait(float seconds)
+        private void Wait(float seconds)
         {
             for (int frames = (int)Math.Round(seconds / FrameStep); frames > 0; frames--) Frame();
         }
@@ -112,7 +112,7 @@ namespace Host
             MelonPreferences.Save();
         }
 
-        public string Status()
+        private string Status()
         {
             int enabled = 0, disabled = 0;
             foreach (Collider collider in RigColliders)
