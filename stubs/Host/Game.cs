@@ -18,6 +18,11 @@ namespace Host
     public class Game
     {
         public const float FrameStep = 1f / 90f;
+        /// <summary>
+        /// The game steps its physics at the headset's rate, one step a frame. (At Unity's default
+        /// 0.02 s, gravity takes more from a standing player each step than the Ground Detector's
+        /// flat-ground lift gives back, and the player sinks.)
+        /// </summary>
         public const float FixedStep = 1f / 90f;
         public const float WalkSpeed = 2f;
         public const int PlayerLayer = 8;
