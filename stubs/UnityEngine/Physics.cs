@@ -126,11 +126,11 @@ namespace UnityEngine
         /// </summary>
         public static void Simulate(float step)
         {
-            foreach (GameObject owner in GameObject.World.ToArray())
+            foreach (GameObject owner in GameObject.World)
             {
-                foreach (Component component in owner.components.ToArray())
+                foreach (Component component in owner.components)
                 {
-                    if (!(component is Rigidbody body) || !body || body.isKinematic || !owner.activeInHierarchy) continue;
+                    if (!(component is Rigidbody body) || body.isKinematic || !owner.activeInHierarchy) continue;
                     Vector3 velocity = body.velocity;
                     velocity.y += Gravity * step;
                     body.velocity = velocity;
