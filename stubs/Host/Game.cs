@@ -28,12 +28,13 @@ namespace Host
         public const int PlayerLayer = 8;
 
         public const string Commands =
-            "press left-b|right-b|right-a, stick X Y, look DEGREES, key space, wait SECONDS, menu PATH [+|-], level, controller-rig off, status, quit";
+            "press left-b|right-b|right-a, stick X Y, look YAW [PITCH], key space, wait SECONDS, menu PATH [+|-], level, respawn, controller-rig off, status, quit";
 
         private readonly MelonMod mod;
         private double frameTime;
         private double fixedTime;
         private float lookYaw;
+        private float lookPitch;
 
         /// <summary>Starts a fresh game: resets the stand-ins, loads the mod, then the level.</summary>
         public Game(string userDataDirectory = null)
@@ -80,7 +81,9 @@ namespace Host
                     case "stick" when words.Length == 3:
                         Player.LeftHand.Controller._thumbstickAxis = new Vector2(Mathf.Clamp(Number(words[1]), -1f, 1f), Mathf.Clamp(Number(words[2]), -1f, 1f));
                         return true;
-                    case "look" when words.Length == 2: Look(Number(words[1])); return true;
+                    case "look" when words.Length == 2 || words.Length == 3:
+                        Look(Number(words[1]), words.Length == 3 ? Number(words[2]) : 0f);
+                        return true;
                     case "key" when words.Length == 2 && words[1] == "space":
                         Input.KeysDown.Add(KeyCode.Space);
                         Frame();
@@ -88,8 +91,13 @@ namespace Host
                     case "wait" when words.Length == 2: Wait(Number(words[1])); return true;
                     case "menu": Menu(line.Trim().Substring(4).Trim()); return true;
                     case "level" when words.Length == 1:
-                        LeaveLevel();
+                        Hooking.RaiseLevelUnloaded();
+                        DestroyRig();
                         EnterLevel();
+                        return true;
+                    case "respawn" when words.Length == 1:
+                        DestroyRig();
+                        BuildRig();
                         return true;
                     case "controller-rig" when words.Length == 2 && words[1] == "off":
                         Player.ControllerRig.enabled = false;
@@ -182,10 +190,12 @@ namespace Host
             Frame();
         }
 
-        private void Look(float yaw)
+        /// <summary>Turns the head by YAW about up, then pitches it PITCH degrees down about its own right axis.</summary>
+        private void Look(float yaw, float pitch)
         {
             lookYaw = yaw;
-            Player.Head.localRotation = Quaternion.AngleAxis(yaw, Vector3.up);
+            lookPitch = pitch;
+            Player.Head.localRotation = Quaternion.AngleAxis(yaw, Vector3.up) * Quaternion.AngleAxis(pitch, new Vector3(1f, 0f, 0f));
         }
 
         /// <summary>The level, floor top at y = 0, +z ahead and +x to the right at the start.</summary>
@@ -201,6 +211,14 @@ namespace Host
         private void EnterLevel()
         {
             SceneManager.LoadNewScene();
+            BuildRig();
+            Page.Root ??= new Page("BoneMenu", Color.white);
+            Hooking.RaiseLevelLoaded(new LevelInfo());
+        }
+
+        /// <summary>A new player rig and ControllerRig standing at the origin.</summary>
+        private void BuildRig()
+        {
             GameObject root = new GameObject("PhysicsRig") { layer = PlayerLayer };
             PhysicsRig rig = root.AddComponent<PhysicsRig>();
             root.AddComponent<Rigidbody>();
@@ -213,14 +231,11 @@ namespace Host
             Player.LeftHand = AddHand("LeftHand", head, -0.3f);
             Player.RightHand = AddHand("RightHand", head, 0.3f);
             Player.ControllerRig = new GameObject("ControllerRig").AddComponent<ControllerRig>();
-            Look(lookYaw);
-            Page.Root ??= new Page("BoneMenu", Color.white);
-            Hooking.RaiseLevelLoaded(new LevelInfo());
+            Look(lookYaw, lookPitch);
         }
 
-        private void LeaveLevel()
+        private static void DestroyRig()
         {
-            Hooking.RaiseLevelUnloaded();
             UnityEngine.Object.Destroy(Player.PhysicsRig.gameObject);
             UnityEngine.Object.Destroy(Player.ControllerRig.gameObject);
         }
@@ -250,26 +265,32 @@ namespace Host
         }
 
         /// <summary>
-        /// PATH is page names and an element name joined by '/'. A page is listed; a function runs;
-        /// a bool flips; a float steps up (+) or down (-). Where a page and another element share a
-        /// name, the last part names the element, and a trailing '/' opens the page instead.
+        /// PATH is page names and an element name joined by '/'; a name may itself hold a '/'. A page
+        /// is listed; a function runs; a bool flips; a float steps up (+) or down (-). Where a page and
+        /// another element share a name, the last part names the element, and a trailing '/' opens
+        /// the page instead.
         /// </summary>
         private static void Menu(string argument)
         {
             int direction = argument.EndsWith(" +") ? 1 : argument.EndsWith(" -") ? -1 : 0;
             string path = direction == 0 ? argument : argument.Substring(0, argument.Length - 2).Trim();
             Page page = Page.Root ?? throw new MenuException("the BoneMenu is not ready.");
-            string[] parts = path.Length == 0 ? new string[0] : path.Split('/');
-            for (int i = 0; i < parts.Length; i++)
+            string rest = path.Trim();
+            // What follows a page's name in the rest of the path: "" when the name is the whole
+            // rest, the part after its '/' when it leads the rest, else null.
+            string After(Element e) =>
+                !rest.StartsWith(e.ElementName, StringComparison.Ordinal) ? null
+                : rest.Length == e.ElementName.Length ? ""
+                : rest.Substring(e.ElementName.Length).TrimStart() is string tail && tail.StartsWith('/') ? tail.Substring(1).Trim()
+                : null;
+            while (rest.Length > 0)
             {
-                string name = parts[i].Trim();
-                bool last = i == parts.Length - 1;
-                if (name.Length == 0 && last) break;
-                Element element = page.Elements.Find(e => e.ElementName == name && (last ? !(e is PageLinkElement) : e is PageLinkElement))
-                    ?? page.Elements.Find(e => e.ElementName == name && e is PageLinkElement)
-                    ?? throw new MenuException("page '" + page.Name + "' has no '" + name + "'.");
+                Element element = page.Elements.Find(e => !(e is PageLinkElement) && e.ElementName == rest)
+                    ?? page.Elements.Find(e => e is PageLinkElement && After(e) != null)
+                    ?? throw new MenuException("page '" + page.Name + "' has no '" + rest.Split('/')[0].Trim() + "'.");
                 if (element is PageLinkElement link)
                 {
+                    rest = After(link);
                     page = link.LinkedPage;
                     continue;
                 }

@@ -169,13 +169,18 @@ namespace NoClipMod.Tests
         }
 
         [Fact]
-        public void Level_change_keeps_noclip_on_and_applies_it_to_the_new_rig()
+        public void Level_change_and_respawn_keep_noclip_on_and_apply_it_to_the_new_rig()
         {
             using Session s = new Session();
             s.Run("press left-b", "wait 0.5", "level", "wait 0.1");
 
             Assert.Equal(0, s.EnabledRigColliders);
             Assert.Equal(2, s.Count("NOCLIP ON - disabled 4 player collider(s)"));
+
+            s.Run("respawn", "wait 0.1");
+            Assert.Equal(0, s.EnabledRigColliders);
+            Assert.Equal(3, s.Count("NOCLIP ON - disabled 4 player collider(s)"));
+            Assert.Equal(1, s.Count("Physics rig changed; applying NoClip to the new rig."));
         }
 
         [Fact]

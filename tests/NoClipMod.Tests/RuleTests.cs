@@ -69,6 +69,27 @@ namespace NoClipMod.Tests
         }
 
         [Fact]
+        public void Air_walk_sinks_only_while_looking_down_with_the_stick_forward_and_look_down_descent_on()
+        {
+            // The guide ranges keep the floor and the platform out of reach, so only the
+            // look-down descent can lower the hover.
+            using Session s = new Session("[NoClipV4]\nAirWalkEnabled = true\nAirWalkHorizontalGuideRange = 0.5\nAirWalkVerticalGuideRange = 0.25\n");
+            s.DoubleTap();
+            s.Run("press right-a", "wait 1.5");
+            float hover = s.Feet.y;
+            Assert.Equal("AIR WALK: ACTIVE  |  HOVER", s.Game.Hud);
+
+            s.Run("stick 0 1", "wait 1");
+            Assert.InRange(s.Feet.y, hover - 0.01f, hover + 0.01f);
+
+            s.Run("menu NoClip V4/Air Walk/Look-Down Descent", "look 0 40", "wait 1");
+            Assert.InRange(s.Feet.y, hover - 0.01f, hover + 0.01f);
+
+            s.Run("menu NoClip V4/Air Walk/Look-Down Descent", "wait 1");
+            Assert.True(s.Feet.y < hover - 0.3f, "feet at " + s.Feet + ", hover at " + hover);
+        }
+
+        [Fact]
         public void Controller_rig_is_not_forced_on_during_noclip_and_at_most_twice_after_it()
         {
             using Session s = new Session();
