@@ -273,9 +273,8 @@ namespace Host
         private static void Menu(string argument)
         {
             int direction = argument.EndsWith(" +") ? 1 : argument.EndsWith(" -") ? -1 : 0;
-            string path = direction == 0 ? argument : argument.Substring(0, argument.Length - 2).Trim();
+            string rest = direction == 0 ? argument : argument.Substring(0, argument.Length - 2).Trim();
             Page page = Page.Root ?? throw new MenuException("the BoneMenu is not ready.");
-            string rest = path.Trim();
             // What follows a page's name in the rest of the path: "" when the name is the whole
             // rest, the part after its '/' when it leads the rest, else null.
             string After(Element e) =>
