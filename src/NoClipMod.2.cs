@@ -250,7 +250,7 @@ namespace NoClipMod
                     wallScanDistance = Mathf.Max(value, 1f);
                     SavePersistentSettings();
                 });
-                transferPage.CreateFloat("Search Step", Color.white, wallScanStep, 0.05f, 0.05f, float.MaxValue, (value) => {
+                transferPage.CreateFloat("Search Step", Color.white, wallScanStep, 0.05f, 0.08f, 0.2f, (value) => {
                     wallScanStep = Mathf.Clamp(value, 0.08f, 0.2f);
                     SavePersistentSettings();
                 });

@@ -516,7 +516,7 @@ namespace NoClipMod
                 // only a near-vertical gaze of 89.5° or more counts.
                 float configuredAngle = Mathf.Clamp(
                     Mathf.Round(airWalkDescentAngle / 5f) * 5f, 5f, 90f);
-                if (downwardAngle + 0.001f < configuredAngle)
+                if (downwardAngle + 0.001f < Mathf.Min(configuredAngle, 89.5f))
                     return 0f;
                 float lookAmount = configuredAngle >= 90f ? (downwardAngle >= 89.5f ? 1f : 0f)
                     : Mathf.InverseLerp(configuredAngle, 90f, downwardAngle);

@@ -1133,9 +1133,11 @@ namespace NoClipMod
                 return;
             }
 
+            bool rootMoved = false;
             try
             {
                 BoneLib.Player.PhysicsRig.transform.position += delta;
+                rootMoved = true;
                 UnityEngine.Physics.SyncTransforms();
 
                 Rigidbody[] bodies =
@@ -1163,8 +1165,12 @@ namespace NoClipMod
                     + e.Message
                 );
 
-                // If the full sync throws, the delta is applied through ApplyRigDelta instead.
-                ApplyRigDelta(delta);
+                // If the full sync throws before the root has moved, the delta is applied through
+                // ApplyRigDelta instead; a root already moved is not moved twice.
+                if (!rootMoved)
+                {
+                    ApplyRigDelta(delta);
+                }
                 UnityEngine.Physics.SyncTransforms();
             }
         }
