@@ -129,23 +129,23 @@ namespace NoClipMod
                 protectedJumpCharge = this.jumpActive && Time.time < this.jumpProtectionUntil;
                 protectedAscent = verticalVelocity > Mathf.Max(0.65f, headOffset * minimumAirWalkNormalY);
             }
-            float groundFeetY;
+            float landingGap;
             // This is the downward speed in m/s and is zero whenever the feet are rising.
-            float takeoffAttachClearance = Mathf.Max(0f,-verticalVelocity);
-            float landingSupportClearance;
-            bool hasGround = TryGetAirWalkLandingSupport(feetPosition, takeoffAttachClearance, out landingSupportClearance, out groundFeetY);
+            float downwardSpeed = Mathf.Max(0f,-verticalVelocity);
+            float landingSupportFeetY;
+            bool hasGround = TryGetAirWalkLandingSupport(feetPosition, downwardSpeed, out landingSupportFeetY, out landingGap);
             // While rising or still flagged as ascending, the landing speed limit and the
             // penetration push are skipped.
-            bool canAttachToSameTarget = protectedJumpCharge | protectedAscent | airWalkWasAscending;
-            if (hasGround && !canAttachToSameTarget)
+            bool stillAscending = protectedJumpCharge | protectedAscent | airWalkWasAscending;
+            if (hasGround && !stillAscending)
             {
-                if (takeoffAttachClearance > 0.1f)
+                if (downwardSpeed > 0.1f)
                 {
-                    // groundFeetY is used here as the feet's clearance above the support. The
+                    // landingGap is the feet's clearance above the support. The
                     // limit is the speed reached falling that distance at 18 m/s², less 0.055 m.
                     // For example, a clearance of 0.555 gives sqrt(36 * 0.5) ≈ 4.24 m/s, and the
                     // result is never below StickDeadzone.
-                    float activationDrop = Mathf.Max(groundFeetY - 0.055f, 0f);
+                    float activationDrop = Mathf.Max(landingGap - 0.055f, 0f);
                     float stableLandingSpeed = Mathf.Sqrt(2f * 18f * activationDrop);
                     stableLandingSpeed = Mathf.Max(stableLandingSpeed, StickDeadzone);
                     LimitAirWalkDownwardVelocity(stableLandingSpeed);
@@ -153,9 +153,9 @@ namespace NoClipMod
                 }
                 // Feet sunk more than 18 mm are lifted by the depth plus 8 mm, clamped to
                 // AirWalkContactRayLength. For example, -0.05 gives a lift of 0.058.
-                if (groundFeetY < -0.018f)
+                if (landingGap < -0.018f)
                 {
-                    float correction = Mathf.Clamp(-groundFeetY + 0.008f,0.008f,AirWalkContactRayLength);
+                    float correction = Mathf.Clamp(-landingGap + 0.008f,0.008f,AirWalkContactRayLength);
                     ApplyRigDelta(Vector3.up*correction);
                     NeutralizeAirWalkVerticalPhysics();
                     return;
@@ -395,8 +395,8 @@ namespace NoClipMod
                 bool shouldPromoteGuideTarget = rediscoveredWithinSameBounds&&(rediscoveredSameTargetMoved||rediscoveredDifferentOverlappingSurface);
                 // Promotion only happens while the stored target is unverified. This includes the
                 // case where the same-collider recovery above succeeded.
-                bool rediscoveredTargetPassesClearance = !guideTargetStillPresent;
-                if (shouldPromoteGuideTarget&&rediscoveredTargetPassesClearance)
+                bool storedTargetUnverified = !guideTargetStillPresent;
+                if (shouldPromoteGuideTarget&&storedTargetUnverified)
                 {
                     Vector3 destinationBoundsDelta = guidePoint-airWalkGuideReturnPoint;
                     destinationBoundsDelta.y = 0f;
@@ -438,9 +438,9 @@ namespace NoClipMod
                 {
                     airWalkNoTargetSince = Time.time;
                 }
-                bool guideColliderStillProxy = airWalkGuideCollider!=null&&airWalkGuideCollider.enabled&&airWalkGuideCollider.gameObject!=null&&airWalkGuideCollider.gameObject.activeInHierarchy;
+                bool guideColliderStillActive = airWalkGuideCollider!=null&&airWalkGuideCollider.enabled&&airWalkGuideCollider.gameObject!=null&&airWalkGuideCollider.gameObject.activeInHierarchy;
                 bool guideMissingLongEnough = Time.time-airWalkNoTargetSince >= 0.7f;
-                if (!guideColliderStillProxy||guideMissingLongEnough)
+                if (!guideColliderStillActive||guideMissingLongEnough)
                 {
                     CancelAirWalkGuideAtCurrentHeight(feetPosition,"selected surface disappeared or became unsafe",true);
                     ApplyAirWalkFreeDescent(feetPosition,0f,verticalVelocity,headOffset);
@@ -453,21 +453,21 @@ namespace NoClipMod
             }
             // The 0.05 floor prevents division by zero in the progress fractions below.
             float planarProgressDistance = Mathf.Max(airWalkGuideInitialDistance,0.05f);
-            Vector3 colliderBoxPlaneNormal = airWalkGuideTargetPoint - airWalkGuideReturnPoint;
-            colliderBoxPlaneNormal.y = 0f;
+            Vector3 routeDirection = airWalkGuideTargetPoint - airWalkGuideReturnPoint;
+            routeDirection.y = 0f;
             // When the target is straight above or below the start, the direction toward the
             // player, then the look direction, is used instead.
-            if (colliderBoxPlaneNormal.sqrMagnitude < 0.0001f)
+            if (routeDirection.sqrMagnitude < 0.0001f)
             {
-                Vector3 playerOwnedPlaneNormal = airWalkGuideTargetPoint - feetPosition;
-                playerOwnedPlaneNormal.y = 0f;
-                colliderBoxPlaneNormal = playerOwnedPlaneNormal.sqrMagnitude > 0.0001f
-                    ? playerOwnedPlaneNormal.normalized
+                Vector3 towardTarget = airWalkGuideTargetPoint - feetPosition;
+                towardTarget.y = 0f;
+                routeDirection = towardTarget.sqrMagnitude > 0.0001f
+                    ? towardTarget.normalized
                     : GetPlanarLookDirection();
             }
             else
             {
-                colliderBoxPlaneNormal.Normalize();
+                routeDirection.Normalize();
             }
 
             if (!airWalkGuideProgressInitialized)
@@ -480,14 +480,14 @@ namespace NoClipMod
 
             Vector3 frameTravelDelta = feetPosition-airWalkGuideLastPosition;
             frameTravelDelta.y = 0f;
-            float frameProgressDistance = Vector3.Dot(frameTravelDelta,colliderBoxPlaneNormal);
+            float frameProgressDistance = Vector3.Dot(frameTravelDelta,routeDirection);
             float movementIntentSpeed = 0f;
             float movementHorizontalSpeed = 0f;
             float movementAlongForwardSpeed = 0f;
 
             if (hasMovementInput)
             {
-                movementIntentSpeed = Vector3.Dot(GetPlanarMovementDirection(),colliderBoxPlaneNormal)*this.movementSpeed*Mathf.Clamp01(thumbstickInput.magnitude);
+                movementIntentSpeed = Vector3.Dot(GetPlanarMovementDirection(),routeDirection)*this.movementSpeed*Mathf.Clamp01(thumbstickInput.magnitude);
                 float intendedProgressDistance = movementIntentSpeed*Time.fixedDeltaTime;
                 if (Mathf.Abs(intendedProgressDistance) > 0.0005f)
                 {
@@ -529,7 +529,7 @@ namespace NoClipMod
 
             Vector3 controllerPlanarVelocity = currentMoveVelocity;
             controllerPlanarVelocity.y = 0f;
-            float controllerAlongForwardSpeed = Vector3.Dot(controllerPlanarVelocity,colliderBoxPlaneNormal);
+            float controllerAlongForwardSpeed = Vector3.Dot(controllerPlanarVelocity,routeDirection);
             // The fastest of stick intent, controller velocity and rigidbody velocity along the
             // route is used.
             movementHorizontalSpeed = Mathf.Max(movementHorizontalSpeed,Mathf.Abs(controllerAlongForwardSpeed));
@@ -540,7 +540,7 @@ namespace NoClipMod
             {
                 Vector3 rigidbodyPlanarVelocity = feetRigidbodyForTravel.velocity;
                 rigidbodyPlanarVelocity.y = 0f;
-                float rigidbodyAlongForwardSpeed = Vector3.Dot(rigidbodyPlanarVelocity,colliderBoxPlaneNormal);
+                float rigidbodyAlongForwardSpeed = Vector3.Dot(rigidbodyPlanarVelocity,routeDirection);
                 movementHorizontalSpeed = Mathf.Max(movementHorizontalSpeed,Mathf.Abs(rigidbodyAlongForwardSpeed));
                 movementAlongForwardSpeed = Mathf.Max(movementAlongForwardSpeed,rigidbodyAlongForwardSpeed);
             }
@@ -577,17 +577,17 @@ namespace NoClipMod
             float completionClampSpeed = Mathf.Max(0.3f,airWalkAssistSpeed*0.25f);
             commandedVerticalSpeed = Mathf.Lerp(commandedVerticalSpeed,Mathf.Min(commandedVerticalSpeed,completionClampSpeed),completionNearness);
 
-            bool hasForwardIntentForProgress = frameProgressDistance < -0.002f || (hasMovementInput&&movementIntentSpeed < -0.05f);
-            float guideProgressorRadius = Mathf.Max(footSupportRadius*1.5f,0.18f);
-            Vector3 progressorOffset = feetPosition-airWalkGuideReturnPoint;
-            progressorOffset.y = 0f;
-            // Travel or intent pointing back along the route, within guideProgressorRadius of the
+            bool hasBackwardIntent = frameProgressDistance < -0.002f || (hasMovementInput&&movementIntentSpeed < -0.05f);
+            float guideStartRadius = Mathf.Max(footSupportRadius*1.5f,0.18f);
+            Vector3 offsetFromStart = feetPosition-airWalkGuideReturnPoint;
+            offsetFromStart.y = 0f;
+            // Travel or intent pointing back along the route, within guideStartRadius of the
             // start, clears blocked progress.
-            if (hasForwardIntentForProgress&&progressorOffset.magnitude<=guideProgressorRadius)
+            if (hasBackwardIntent&&offsetFromStart.magnitude<=guideStartRadius)
             {
                 airWalkGuideBlockedProgress = 0f;
             }
-            float routeSignedProgress = Vector3.Dot(feetPosition-airWalkGuideReturnPoint,colliderBoxPlaneNormal)/planarProgressDistance;
+            float routeSignedProgress = Vector3.Dot(feetPosition-airWalkGuideReturnPoint,routeDirection)/planarProgressDistance;
             // The step size limits the height change to the commanded speed. For example, 2 m/s, a
             // 0.02 s step and 1 m of travel give 0.04 per step.
             float guideProgressTarget = Mathf.Clamp01(routeSignedProgress+airWalkGuideBlockedProgress);

@@ -210,10 +210,10 @@ namespace NoClipMod
 
             // Use the fitted departed plane, not the original contact point.
             Vector3 fromAnchor = candidate.point - airWalkDepartureSurfacePoint;
-            float departuredNormalY = Mathf.Max(airWalkDepartureSurfaceNormal.y, minimumAirWalkNormalY);
+            float departureNormalY = Mathf.Max(airWalkDepartureSurfaceNormal.y, minimumAirWalkNormalY);
             float planeHeightAtCandidate = airWalkDepartureSurfacePoint.y -
                 (airWalkDepartureSurfaceNormal.x * fromAnchor.x +
-                 airWalkDepartureSurfaceNormal.z * fromAnchor.z) / departuredNormalY;
+                 airWalkDepartureSurfaceNormal.z * fromAnchor.z) / departureNormalY;
             float departurePlaneError = Mathf.Abs(candidate.point.y - planeHeightAtCandidate);
             float normalAlignment = Vector3.Dot(
                 candidate.normal.normalized,
@@ -288,13 +288,13 @@ namespace NoClipMod
 
             float verticalMin = Mathf.Min(airWalkGuideReturnPoint.y, airWalkGuideTargetFeetY) - lateralTolerance;
             float verticalMax = Mathf.Max(airWalkGuideReturnPoint.y, airWalkGuideTargetFeetY) + lateralTolerance;
-            bool verticalOnLedge = playerPosition.y >= verticalMin && playerPosition.y <= verticalMax;
+            bool insideVerticalBand = playerPosition.y >= verticalMin && playerPosition.y <= verticalMax;
 
-            if (!targetEarnedReturn || !nearStart || !nearTarget || !verticalOnLedge) {
+            if (!targetEarnedReturn || !nearStart || !nearTarget || !insideVerticalBand) {
                 reason = "player left the guide bounds" +
                     " (start=" + startOffset.magnitude.ToString("F2") + "m" +
                     ", target=" + targetOffset.magnitude.ToString("F2") + "m" +
-                    ", vertical band=" + verticalOnLedge + ")";
+                    ", vertical band=" + insideVerticalBand + ")";
                 return false;
             }
             return true;

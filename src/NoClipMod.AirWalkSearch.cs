@@ -35,10 +35,10 @@ namespace NoClipMod
                 direction.Normalize();
 
             Vector3 side = Vector3.Cross(Vector3.up, direction).normalized;
-            float humanSupportDistance = Mathf.Max(headToFeetDistance, 0.15f);
+            float bodyHeight = Mathf.Max(headToFeetDistance, 0.15f);
             float searchDistance = Mathf.Max(maximumSearchDistance, 0.5f);
             float maximumVerticalTransition = Mathf.Max(airWalkVerticalGuideRange, 0.25f);
-            float verticalSearchHalfHeight = maximumVerticalTransition + Mathf.Max(humanSupportDistance * 0.2f, 0.25f);
+            float verticalSearchHalfHeight = maximumVerticalTransition + Mathf.Max(bodyHeight * 0.2f, 0.25f);
             // Example: footSupportRadius 0.2 gives 0.36, always held between 0.22 and 0.55.
             float footSideSpan = Mathf.Clamp(Mathf.Max(footSupportRadius * 1.8f, 0.22f), 0.22f, 0.55f);
             float targetedProbeRadius = Mathf.Clamp(Mathf.Max(probeRadius, 0.028f), 0.028f, 0.075f);
@@ -49,8 +49,8 @@ namespace NoClipMod
             float directionStep = Mathf.Max(searchStep, searchDistance / 32f);
             float minimumForwardDistance = Mathf.Min(
                 Mathf.Max(footSupportRadius * 0.3f, AirWalkContactRayStartHeight), searchDistance * 0.25f);
-            float minimumPassingHeight = Mathf.Max(humanSupportDistance * 0.03f, 0.055f);
-            float walkingStepDrop = Mathf.Max(humanSupportDistance * 0.12f, 0.2f);
+            float minimumPassingHeight = Mathf.Max(bodyHeight * 0.03f, 0.055f);
+            float walkingStepDrop = Mathf.Max(bodyHeight * 0.12f, 0.2f);
             float walkingStepDepth = Mathf.Max(footSupportRadius * 0.65f, 0.08f);
             Vector3 currentFeetPosition;
             Vector3 currentGroundNormal;
@@ -190,14 +190,14 @@ namespace NoClipMod
             // searchDistance.
             float hullMinimumForward = minimumForwardDistance;
             float hullStep = Mathf.Max(searchStep * 2f, searchDistance / 16f);
-            int headlineSideSamples = Mathf.Max(6, Mathf.CeilToInt((searchDistance - hullMinimumForward) / hullStep) + 1);
+            int fullRangeSideSamples = Mathf.Max(6, Mathf.CeilToInt((searchDistance - hullMinimumForward) / hullStep) + 1);
             float maximumPreferredLateral = Mathf.Min(searchDistance, 1f);
             int maximumLateralSamples = Mathf.Max(
                 1, Mathf.CeilToInt((maximumPreferredLateral - hullMinimumForward) / StickDeadzone) + 1);
-            int outerSideSamples = searchDistance > maximumPreferredLateral + 0.001f ? headlineSideSamples : 0;
-            for (int direction24 = 0; direction24 < 36; direction24++)
+            int outerSideSamples = searchDistance > maximumPreferredLateral + 0.001f ? fullRangeSideSamples : 0;
+            for (int headingIndex = 0; headingIndex < 36; headingIndex++)
             {
-                Vector3 radialDirection = Quaternion.AngleAxis(direction24 * 10f, Vector3.up) * direction;
+                Vector3 radialDirection = Quaternion.AngleAxis(headingIndex * 10f, Vector3.up) * direction;
                 int lateralSampleCount = maximumLateralSamples + outerSideSamples;
                 for (int sampleIndex = 0; sampleIndex < lateralSampleCount; sampleIndex++)
                 {
@@ -293,9 +293,9 @@ namespace NoClipMod
             int openSurfaceRadialSamples = Mathf.Clamp(
                 Mathf.CeilToInt(searchDistance / minimumGroundNormalY) + 1, 9, 20);
             float openSurfaceBoundaryRadius = searchDistance;
-            for (int direction24 = 0; direction24 < 24 && runNormalOpenSurfaceScan; direction24++)
+            for (int headingIndex = 0; headingIndex < 24 && runNormalOpenSurfaceScan; headingIndex++)
             {
-                Vector3 radialDirection = Quaternion.AngleAxis(direction24 * 15f, Vector3.up) * direction;
+                Vector3 radialDirection = Quaternion.AngleAxis(headingIndex * 15f, Vector3.up) * direction;
                 for (int radialSample = 0; radialSample < openSurfaceRadialSamples; radialSample++)
                 {
                     // Spaces the samples evenly from minimumForwardDistance to searchDistance,
@@ -380,14 +380,14 @@ namespace NoClipMod
             // The failsafe only runs on a call where the open-surface scan ran and every pass came
             // up empty, so it shares that scan's rate limit.
             bool runFailsafeScan = runNormalOpenSurfaceScan && !hasTarget;
-            for (int direction24 = 0; runFailsafeScan && direction24 < 24; direction24++)
+            for (int headingIndex = 0; runFailsafeScan && headingIndex < 24; headingIndex++)
             {
-                Vector3 radialDirection = Quaternion.AngleAxis(direction24 * 15f, Vector3.up) * direction;
-                Vector3 side24 = Vector3.Cross(Vector3.up, radialDirection).normalized;
+                Vector3 radialDirection = Quaternion.AngleAxis(headingIndex * 15f, Vector3.up) * direction;
+                Vector3 headingSide = Vector3.Cross(Vector3.up, radialDirection).normalized;
                 for (int forwardSampleIndex = 0; forwardSampleIndex < 3; forwardSampleIndex++)
                 {
                     float forwardSample = forwardSampleIndex switch {
-                        0 => Mathf.Max(humanSupportDistance * 0.3f, YButtonDoubleTapWindow), 1 => Mathf.Max(humanSupportDistance * 0.6f, 0.65f), _ => Mathf.Max(humanSupportDistance * 0.9f, 0.95f)};
+                        0 => Mathf.Max(bodyHeight * 0.3f, YButtonDoubleTapWindow), 1 => Mathf.Max(bodyHeight * 0.6f, 0.65f), _ => Mathf.Max(bodyHeight * 0.9f, 0.95f)};
                     Vector3 forwardTop = feetPosition + Vector3.up * forwardSample;
                     RaycastHit directionalHit;
                     // Casts outward at three heights and accepts only faces whose normal y stays
@@ -410,7 +410,7 @@ namespace NoClipMod
                     if (!Physics.SphereCast(feetPosition + radialDirection * sampleDistance +
                             Vector3.up * Mathf.Max(verticalSearchHalfHeight, directionalHit.collider.bounds.max.y - feetPosition.y + 0.5f),
                             targetedProbeRadius, Vector3.down, out sampleHit,
-                            verticalSearchHalfHeight * 2f + humanSupportDistance * 2f,
+                            verticalSearchHalfHeight * 2f + bodyHeight * 2f,
                             calculatedGroundMask, QueryTriggerInteraction.Ignore) ||
                         sampleHit.collider == null || sampleHit.normal.y < minimumAirWalkNormalY)
                         continue;
@@ -433,7 +433,7 @@ namespace NoClipMod
                     // Progress is measured along this heading rather than the original direction,
                     // so off-axis headings are not rejected as sideways.
                     float forwardDistance = Vector3.Dot(relative, radialDirection);
-                    float sideOffset = Mathf.Abs(Vector3.Dot(relative, side24));
+                    float sideOffset = Mathf.Abs(Vector3.Dot(relative, headingSide));
                     float horizontalDistanceFromBody = relative.magnitude;
                     Vector3 distanceFromSavedRangeAnchor = sampleHit.point - savedRangeAnchor;
                     distanceFromSavedRangeAnchor.y = 0f;

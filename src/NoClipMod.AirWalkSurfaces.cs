@@ -35,7 +35,7 @@ namespace NoClipMod
             float smallProbeOffset = Mathf.Clamp(Mathf.Max(footSupportRadius * JumpProtectionDuration, 0.035f), 0.035f, 0.075f);
             // The outer ring radius is 1.55 times the inner one before clamping. Example: 0.05
             // gives 0.0775.
-            float larggroundMaskOffset = Mathf.Clamp(smallProbeOffset * 1.55f, 0.055f, StickDeadzone);
+            float largeProbeOffset = Mathf.Clamp(smallProbeOffset * 1.55f, 0.055f, StickDeadzone);
 
             // Index 0 is the centre, 1–8 form an inner ring of axis and diagonal points, and 9–16
             // form an outer ring. Diagonals are normalised so they sit at the same radius as the
@@ -50,14 +50,14 @@ namespace NoClipMod
             groundProbeOffsets[6] = (facingDirection - sideDirection).normalized * smallProbeOffset;
             groundProbeOffsets[7] = (-facingDirection + sideDirection).normalized * smallProbeOffset;
             groundProbeOffsets[8] = (-facingDirection - sideDirection).normalized * smallProbeOffset;
-            groundProbeOffsets[9] = facingDirection * larggroundMaskOffset;
-            groundProbeOffsets[10] = -facingDirection * larggroundMaskOffset;
-            groundProbeOffsets[11] = sideDirection * larggroundMaskOffset;
-            groundProbeOffsets[12] = -sideDirection * larggroundMaskOffset;
-            groundProbeOffsets[13] = (facingDirection + sideDirection).normalized * larggroundMaskOffset;
-            groundProbeOffsets[14] = (facingDirection - sideDirection).normalized * larggroundMaskOffset;
-            groundProbeOffsets[15] = (-facingDirection + sideDirection).normalized * larggroundMaskOffset;
-            groundProbeOffsets[16] = (-facingDirection - sideDirection).normalized * larggroundMaskOffset;
+            groundProbeOffsets[9] = facingDirection * largeProbeOffset;
+            groundProbeOffsets[10] = -facingDirection * largeProbeOffset;
+            groundProbeOffsets[11] = sideDirection * largeProbeOffset;
+            groundProbeOffsets[12] = -sideDirection * largeProbeOffset;
+            groundProbeOffsets[13] = (facingDirection + sideDirection).normalized * largeProbeOffset;
+            groundProbeOffsets[14] = (facingDirection - sideDirection).normalized * largeProbeOffset;
+            groundProbeOffsets[15] = (-facingDirection + sideDirection).normalized * largeProbeOffset;
+            groundProbeOffsets[16] = (-facingDirection - sideDirection).normalized * largeProbeOffset;
 
             // Start above the rig root, but close to the foot plane. Overhead
             // hits, such as a thin ceiling bar across a doorway, are then far
@@ -124,7 +124,7 @@ namespace NoClipMod
 
             // Group the probe hits by height and pick the cluster that best
             // matches the current foot height and the previously selected support.
-            float groundMaskHeight = Mathf.Clamp(headToFeetDistance * 0.028f, 0.035f, 0.065f);
+            float clusterHeightTolerance = Mathf.Clamp(headToFeetDistance * 0.028f, 0.035f, 0.065f);
             // The last smoothed ground height is preferred as the reference. Without it, the feet
             // height less footSupportDistance is used instead.
             float referenceFeetY = hasSmoothedGround
@@ -133,7 +133,7 @@ namespace NoClipMod
             float bestScore = float.NegativeInfinity;
             int bestCluster = -1;
 
-            // Each hit seeds a cluster of every hit within groundMaskHeight of it. Clusters
+            // Each hit seeds a cluster of every hit within clusterHeightTolerance of it. Clusters
             // overlap, and with at most one hit per offset the double loop stays small.
             for (int i = 0; i < hitCount; i++)
             {
@@ -144,7 +144,7 @@ namespace NoClipMod
 
                 for (int j = 0; j < hitCount; j++)
                 {
-                    if (Mathf.Abs(groundProbePoints[j].y - groundProbePoints[i].y) > groundMaskHeight)
+                    if (Mathf.Abs(groundProbePoints[j].y - groundProbePoints[i].y) > clusterHeightTolerance)
                         continue;
 
                     float weight = groundProbeWeights[j];
@@ -194,7 +194,7 @@ namespace NoClipMod
             {
                 // This rebuilds the winning cluster around its seed height with the same
                 // tolerance, and this time also averages the normals.
-                if (Mathf.Abs(groundProbePoints[i].y - groundProbePoints[bestCluster].y) > groundMaskHeight)
+                if (Mathf.Abs(groundProbePoints[i].y - groundProbePoints[bestCluster].y) > clusterHeightTolerance)
                     continue;
 
                 float weight = groundProbeWeights[i];
@@ -273,10 +273,10 @@ namespace NoClipMod
                 }
             }
 
-            float verticalSearchDistance = Mathf.Max(headToFeetDistance, 0.15f);
+            float bodyHeight = Mathf.Max(headToFeetDistance, 0.15f);
             // Example: airWalkVerticalGuideRange 0.5 and headToFeetDistance 1.8 give 0.5 + 0.504 ≈
             // 1.0 m. The sweep below covers that distance above and below the target.
-            float guideSearchRange = Mathf.Max(airWalkVerticalGuideRange, 0.25f) + Mathf.Max(verticalSearchDistance * 0.28f, 0.3f);
+            float guideSearchRange = Mathf.Max(airWalkVerticalGuideRange, 0.25f) + Mathf.Max(bodyHeight * 0.28f, 0.3f);
 
             // Results are capped at the length of airWalkHitBuffer and are not sorted, so the
             // first qualifying hit is accepted rather than the nearest.
@@ -302,10 +302,10 @@ namespace NoClipMod
                     continue;
 
                 bool sameCollider = guideCollider != null && hit.collider == guideCollider;
-                bool sufficientlyNearbyLayerMirror = Mathf.Abs(playerFeetY - airWalkGuideTargetFeetY) <= StickDeadzone;
+                bool closeToTargetHeight = Mathf.Abs(playerFeetY - airWalkGuideTargetFeetY) <= StickDeadzone;
                 // With no recorded collider, any surface at a matching height counts. Otherwise a
                 // different collider must lie within StickDeadzone of the recorded height.
-                if (sameCollider || guideCollider == null || sufficientlyNearbyLayerMirror)
+                if (sameCollider || guideCollider == null || closeToTargetHeight)
                     return true;
             }
 
@@ -364,9 +364,9 @@ namespace NoClipMod
             if (!groundMaskReady || calculatedGroundMask == 0)
                 return false;
 
-            float horizontalSearchDistance = Mathf.Max(headToFeetDistance, 0.15f);
-            float contactRadius = Mathf.Clamp(horizontalSearchDistance * 0.10f, 0.15f, 0.22f);
-            float maximumUpwardAlignment = Mathf.Clamp(horizontalSearchDistance * AirWalkContactRayStartHeight, 0.08f, StickDeadzone);
+            float bodyHeight = Mathf.Max(headToFeetDistance, 0.15f);
+            float contactRadius = Mathf.Clamp(bodyHeight * 0.10f, 0.15f, 0.22f);
+            float maximumUpwardAlignment = Mathf.Clamp(bodyHeight * AirWalkContactRayStartHeight, 0.08f, StickDeadzone);
             float upperProbeHeight = Mathf.Max(footSupportDistance + 0.22f, 0.25f);
             float maximumProbeDistance = upperProbeHeight + footSupportDistance + contactRadius + StickDeadzone;
             float contactRayOffset = Mathf.Clamp(Mathf.Max(footSupportRadius * JumpProtectionDuration, 0.04f), 0.04f, AirWalkContactRayLength);
@@ -488,12 +488,12 @@ namespace NoClipMod
             if (sourceCollider == null || surfaceNormal.y < minimumAirWalkNormalY)
                 return false;
 
-            float centerSupportDistance = Mathf.Max(headToFeetDistance, 0.15f);
+            float bodyHeight = Mathf.Max(headToFeetDistance, 0.15f);
             // Example: playerCapsuleRadius 0.25 and footSupportRadius 0.1 give max(0.195, 0.105) =
             // 0.195 m.
             float platformProbeRadius = Mathf.Clamp(Mathf.Max(playerCapsuleRadius * 0.78f, footSupportRadius * 1.05f), 0.09f, 0.24f);
-            float startHeight = Mathf.Max(centerSupportDistance * minimumGroundDetectorNormalY, 0.5f);
-            float probeSkin = Mathf.Clamp(Mathf.Max(platformProbeRadius * 1.15f, centerSupportDistance * 0.1f), 0.14f, 0.28f);
+            float startHeight = Mathf.Max(bodyHeight * minimumGroundDetectorNormalY, 0.5f);
+            float probeSkin = Mathf.Clamp(Mathf.Max(platformProbeRadius * 1.15f, bodyHeight * 0.1f), 0.14f, 0.28f);
 
             // First require the same normal near the slope point itself.
             float normalY = Mathf.Max(surfaceNormal.y, minimumAirWalkNormalY);
@@ -677,7 +677,7 @@ namespace NoClipMod
             airWalkContactOffsets[3] = side * contactRayOffset;
             airWalkContactOffsets[4] = -side * contactRayOffset;
 
-            float bestOffset = float.MaxValue;
+            float bestScore = float.MaxValue;
             bool found = false;
             for (int i = 0; i < airWalkContactOffsets.Length; i++)
             {
@@ -713,10 +713,10 @@ namespace NoClipMod
                     // select the nearest believable support so a small edge or
                     // foot corner is not ignored.
                     float score = Mathf.Abs(signedGap) + airWalkContactOffsets[i].magnitude * 0.04f;
-                    if (score >= bestOffset)
+                    if (score >= bestScore)
                         continue;
 
-                    bestOffset = score;
+                    bestScore = score;
                     supportFeetY = currentFeetY;
                     gap = signedGap;
                     found = true;
@@ -762,9 +762,9 @@ namespace NoClipMod
         {
             // A jump counts as ascending unless the body is already falling faster than 0.1 m/s.
             // Otherwise, rising faster than 0.55 m/s counts.
-            bool youAreASCENDING = (jumpActive && verticalVelocity > -0.1f) || verticalVelocity > 0.55f;
+            bool isAscending = (jumpActive && verticalVelocity > -0.1f) || verticalVelocity > 0.55f;
             // Standing contact holds only when not ascending and not rising at 0.38 m/s or more.
-            bool stableExistingFootContact = actualFootContact && verticalVelocity < 0.38f && !youAreASCENDING;
+            bool stableExistingFootContact = actualFootContact && verticalVelocity < 0.38f && !isAscending;
 
             airWalkStateInitialized = true;
             // Either the assist starts at once, or it waits for takeoff with the ground rearm

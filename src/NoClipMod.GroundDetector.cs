@@ -726,14 +726,14 @@ namespace NoClipMod
                     // Descend by at most the ride speed per fixed step, and never closer to the
                     // target than the correction tolerance. For example, 2 m/s at 0.02 s gives at
                     // most 0.04.
-                    float maximumRiseDistance = Mathf.Min(
+                    float rideDropDistance = Mathf.Min(
                         rideDescentSpeed * Time.fixedDeltaTime,
                         Mathf.Max(currentGroundDelta - groundCorrectionTolerance, 0f)
                     );
-                    if (maximumRiseDistance > 0.0001f)
-                        ApplyRigDelta(Vector3.down * maximumRiseDistance);
+                    if (rideDropDistance > 0.0001f)
+                        ApplyRigDelta(Vector3.down * rideDropDistance);
 
-                    float rawGroundDeltaAfterRide = currentGroundDelta - maximumRiseDistance;
+                    float rawGroundDeltaAfterRide = currentGroundDelta - rideDropDistance;
                     // The grounded window is widened to twice the tolerance here, because the ride
                     // deliberately stops one tolerance above the target.
                     customGrounded = rawGroundDeltaAfterRide >= downwardCorrectionTolerance

@@ -13,11 +13,11 @@ namespace NoClipMod
         // Widens the wall transfer envelope so it covers where the hands currently are.
         private void ExpandWallTransferEnvelopeFromLiveHands(Vector3 feetPosition)
         {
-            float hr = Mathf.Max(headToFeetDistance, 0.15f);
-            // Radius cap scales with body size but never drops below 0.65; for hr = 1.8 the cap is
-            // 1.26.
-            float maxHorizCap = Mathf.Max(hr * 0.7f, 0.65f);
-            float verticalCushion = Mathf.Clamp(hr * 0.06f, 0.07f, StickDeadzone);
+            float bodyHeight = Mathf.Max(headToFeetDistance, 0.15f);
+            // Radius cap scales with body size but never drops below 0.65; for bodyHeight = 1.8 the
+            // cap is 1.26.
+            float maxHorizCap = Mathf.Max(bodyHeight * 0.7f, 0.65f);
+            float verticalCushion = Mathf.Clamp(bodyHeight * 0.06f, 0.07f, StickDeadzone);
             try
             {
                 foreach (Hand? hand in new[] { Player.LeftHand, Player.RightHand })

@@ -271,7 +271,6 @@ namespace NoClipMod
             float planarPlayerMotion = GetGroundPlanarMotion(out planarVelocity);
             bool stickIdle = thumbstickInput.magnitude <= 0.14f;
             bool stationaryLanding = planarPlayerMotion < 0.18f && stickIdle && !predictiveStep;
-            float groundVerticalMotion = GetGroundPlanarMotion(out planarVelocity);
             float activeSlopeVerticalRate = GetGroundSlopeVerticalRate(normal);
             float normalDot = hasSmoothedGround
                 ? Vector3.Dot(smoothedGroundNormal.normalized, normal.normalized)
@@ -279,7 +278,7 @@ namespace NoClipMod
             bool groundNormalStable = !hasSmoothedGround || normalDot >= 0.9f;
 
             bool movingSlopeTransition =
-                groundVerticalMotion > StickDeadzone
+                planarPlayerMotion > StickDeadzone
                 && normal.y < 0.9995f
                 && Mathf.Abs(activeSlopeVerticalRate) > AirWalkContactRayStartHeight
                 && groundNormalStable;
@@ -303,13 +302,13 @@ namespace NoClipMod
                 && !movingSlopeTransition
                 && normal.y >= 0.97f)
             {
-                float still = Mathf.Abs(point.y - smoothedGroundPoint.y);
+                float heightChange = Mathf.Abs(point.y - smoothedGroundPoint.y);
 
-                if (still <= 0.01f)
+                if (heightChange <= 0.01f)
                 {
                     point.y = smoothedGroundPoint.y;
                 }
-                else if (still <= stillGroundSurfaceTolerance)
+                else if (heightChange <= stillGroundSurfaceTolerance)
                 {
                     float lockBlend = 1f
                         - Mathf.Exp(
@@ -326,14 +325,14 @@ namespace NoClipMod
 
             Transform feet = GetFeetTransform();
 
-            float grounded =
+            float groundedFeetY =
                 smoothedGroundPoint.y
                 + footSupportDistance
                 + groundClearance;
 
             float distanceFromGround =
                 feet
-                    ? feet.position.y - grounded
+                    ? feet.position.y - groundedFeetY
                     : float.MaxValue;
 
             // With headToFeetDistance at 1.8 the window is 0.324. Below about 1.56 the 0.28 floor
@@ -1000,8 +999,8 @@ namespace NoClipMod
         /// <summary>
         /// Measures how far the enabled, solid colliders of the rig and both hands reach
         /// horizontally and upward from the feet, then pads both by contactProbe. The radius is
-        /// clamped between max(capsule, 0.06) and max(halfHeight * 0.7, 0.65). The height is at
-        /// least halfHeight and at most halfHeight * 1.2 + StickDeadzone.
+        /// clamped between max(capsule, 0.06) and max(bodyHeight * 0.7, 0.65). The height is at
+        /// least bodyHeight and at most bodyHeight * 1.2 + StickDeadzone.
         /// </summary>
         private void MeasureWallTransferBodyEnvelope()
         {
@@ -1014,9 +1013,9 @@ namespace NoClipMod
 
             try
             {
-                float halfHeight = Mathf.Max(headToFeetDistance, 0.15f);
-                float maxRadius = Mathf.Max(playerCapsuleRadius, halfHeight * StickDeadzone);
-                float maxHeight = halfHeight;
+                float bodyHeight = Mathf.Max(headToFeetDistance, 0.15f);
+                float maxRadius = Mathf.Max(playerCapsuleRadius, bodyHeight * StickDeadzone);
+                float maxHeight = bodyHeight;
                 System.Collections.Generic.List<Collider> checkedColliders =
                     new System.Collections.Generic.List<Collider>();
 
@@ -1078,11 +1077,11 @@ namespace NoClipMod
                 }
 
                 float contactProbe = Mathf.Clamp(
-                    halfHeight * AirWalkContactRayStartHeight,
+                    bodyHeight * AirWalkContactRayStartHeight,
                     0.055f,
                     AirWalkContactRayLength);
                 float radiusCap = Mathf.Max(
-                    halfHeight * 0.7f,
+                    bodyHeight * 0.7f,
                     0.65f
                 );
 
@@ -1093,10 +1092,10 @@ namespace NoClipMod
                 );
 
                 wallTransferBodyHeight = Mathf.Max(
-                    halfHeight,
+                    bodyHeight,
                     Mathf.Min(
                         maxHeight + contactProbe,
-                        halfHeight * 1.2f + StickDeadzone
+                        bodyHeight * 1.2f + StickDeadzone
                     )
                 );
             }

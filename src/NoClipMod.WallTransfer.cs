@@ -212,30 +212,30 @@ namespace NoClipMod
                     wallProbeRadius + wallClearance + 0.25f);
                 // The step is kept between 8 and 20 cm. Finer steps multiply the probe work;
                 // coarser ones can skip thin gaps.
-                float p1ScanStep = Mathf.Clamp(wallScanStep, 0.08f, 0.20f);
+                float scanStep = Mathf.Clamp(wallScanStep, 0.08f, 0.20f);
                 float maximumScanDistance = minimumTargetDistance + maximumTargetDistance;
-                float p1ProbeHeightStep = Mathf.Max(headToFeetDistance * 0.22f, 0.20f);
+                float probeHeightStep = Mathf.Max(headToFeetDistance * 0.22f, 0.20f);
                 // Probes go above first, then below. Equal scores keep the earlier entry. With
                 // step 0.396 m (h = 1.8) they reach about ±9.5 m.
-                float[] p1ProbeHeightOffsets = {
+                float[] probeHeightOffsets = {
                     0f,
-                    p1ProbeHeightStep,
-                    p1ProbeHeightStep * 2f,
-                    p1ProbeHeightStep * 3f,
-                    p1ProbeHeightStep * 4f,
-                    p1ProbeHeightStep * 6f,
-                    p1ProbeHeightStep * 8f,
-                    p1ProbeHeightStep * 12f,
-                    p1ProbeHeightStep * 16f,
-                    p1ProbeHeightStep * 24f,
-                    -p1ProbeHeightStep,
-                    -p1ProbeHeightStep * 2f,
-                    -p1ProbeHeightStep * 4f,
-                    -p1ProbeHeightStep * 6f,
-                    -p1ProbeHeightStep * 9f,
-                    -p1ProbeHeightStep * 12f,
-                    -p1ProbeHeightStep * 18f,
-                    -p1ProbeHeightStep * 24f
+                    probeHeightStep,
+                    probeHeightStep * 2f,
+                    probeHeightStep * 3f,
+                    probeHeightStep * 4f,
+                    probeHeightStep * 6f,
+                    probeHeightStep * 8f,
+                    probeHeightStep * 12f,
+                    probeHeightStep * 16f,
+                    probeHeightStep * 24f,
+                    -probeHeightStep,
+                    -probeHeightStep * 2f,
+                    -probeHeightStep * 4f,
+                    -probeHeightStep * 6f,
+                    -probeHeightStep * 9f,
+                    -probeHeightStep * 12f,
+                    -probeHeightStep * 18f,
+                    -probeHeightStep * 24f
                 };
 
                 bool foundLanding = false;
@@ -246,7 +246,7 @@ namespace NoClipMod
                 float maximumObstacleDistance = Mathf.Clamp(wallTransferBodyRadius * 1.6f, 0.85f, 1.60f);
                 float minimumObstacleDistance = Mathf.Max(wallTransferBodyRadius * 0.60f, 0.14f);
 
-                for (float candidateDistance = minimumTargetDistance; candidateDistance <= maximumScanDistance; candidateDistance += p1ScanStep)
+                for (float candidateDistance = minimumTargetDistance; candidateDistance <= maximumScanDistance; candidateDistance += scanStep)
                 {
                     Vector3 candidateFeet = new Vector3(
                         feetTransform.position.x + transferDirection.x * candidateDistance,
@@ -258,9 +258,9 @@ namespace NoClipMod
                     Vector3 chosenCandidateFeet = Vector3.zero;
                     float bestCandidateScore = float.MaxValue;
 
-                    for (int g = 0; g < p1ProbeHeightOffsets.Length; g++)
+                    for (int g = 0; g < probeHeightOffsets.Length; g++)
                     {
-                        Vector3 probePosition = candidateFeet + Vector3.up * p1ProbeHeightOffsets[g];
+                        Vector3 probePosition = candidateFeet + Vector3.up * probeHeightOffsets[g];
 
                         if (!FindWallTransferGround(probePosition, out Vector3 groundPoint, out Vector3 groundNormal))
                         {

@@ -328,36 +328,36 @@ namespace NoClipMod
                     return;
                 }
 
-                bool aDown = false, dDown = false;
+                bool leftBDown = false, rightBDown = false;
                 // Each hand is read in its own try block, so a fault on one controller does not
                 // drop input from the other.
                 try
                 {
                     Hand lh = Player.LeftHand;
-                    if (lh != null && lh.Controller != null) aDown = lh.Controller._bButtonDown;
+                    if (lh != null && lh.Controller != null) leftBDown = lh.Controller._bButtonDown;
                 }
                 catch (System.Exception ex) { MelonLogger.Warning("Left controller input error: " + ex.Message); }
                 try
                 {
                     Hand rh = Player.RightHand;
-                    if (rh != null && rh.Controller != null) dDown = rh.Controller._bButtonDown;
+                    if (rh != null && rh.Controller != null) rightBDown = rh.Controller._bButtonDown;
                 }
                 catch (System.Exception ex) { MelonLogger.Warning("Right controller input error: " + ex.Message); }
 
                 // The toggle acts only on the press edge, not while the button is held.
-                if (aDown && !yWasPressed)
+                if (leftBDown && !yWasPressed)
                 {
                     HandleNoClipToggleInput();
                 }
                 // The transfer is only latched here. It runs in OnFixedUpdate, subject to the
                 // cooldown.
-                if (dDown && !rightBWasPressed && wallTransferEnabled)
+                if (rightBDown && !rightBWasPressed && wallTransferEnabled)
                 {
                     wallTransferRequested = true;
                 }
 
-                yWasPressed = aDown;
-                rightBWasPressed = dDown;
+                yWasPressed = leftBDown;
+                rightBWasPressed = rightBDown;
 
                 // During an active transfer the stick is forced to zero so no input builds up.
                 if ((noclipEnabled || airWalkEnabled || wallTransferEnabled) && !wallTransferActive)
