@@ -144,10 +144,10 @@ namespace NoClipMod
                     // landingGap is the feet's clearance above the support. The
                     // limit is the speed reached falling that distance at 18 m/s², less 0.055 m.
                     // For example, a clearance of 0.555 gives sqrt(36 * 0.5) ≈ 4.24 m/s, and the
-                    // result is never below StickDeadzone.
+                    // result is never below 0.12 m/s.
                     float activationDrop = Mathf.Max(landingGap - 0.055f, 0f);
                     float stableLandingSpeed = Mathf.Sqrt(2f * 18f * activationDrop);
-                    stableLandingSpeed = Mathf.Max(stableLandingSpeed, StickDeadzone);
+                    stableLandingSpeed = Mathf.Max(stableLandingSpeed, 0.12f);
                     LimitAirWalkDownwardVelocity(stableLandingSpeed);
                     verticalVelocity = GetFeetVerticalVelocity();
                 }
@@ -548,17 +548,17 @@ namespace NoClipMod
             float verticalTravelDistance = Mathf.Abs(airWalkGuideTargetFeetY-airWalkGuideReturnPoint.y);
             float remainingVerticalDistance = Mathf.Abs(airWalkGuideTargetFeetY-feetPosition.y);
             float remainingHorizontalDistance = targetOffset.magnitude;
-            // YButtonDoubleTapWindow serves here as the minimum effective forward speed.
-            float clearanceEffectiveMovementSpeed = Mathf.Max(movementAlongForwardSpeed,YButtonDoubleTapWindow);
+            // The effective forward speed is never taken below 0.35 m/s.
+            float clearanceEffectiveMovementSpeed = Mathf.Max(movementAlongForwardSpeed,0.35f);
             float clearanceForwardMargin = Mathf.Max(footSupportRadius*0.55f,0.1f);
-            float remainingForwardDistance = Mathf.Max(remainingHorizontalDistance-clearanceForwardMargin,StickDeadzone);
+            float remainingForwardDistance = Mathf.Max(remainingHorizontalDistance-clearanceForwardMargin,0.12f);
             // This is the time to reach the target edge, never less than two physics steps. For
             // example, 1.0 m remaining, a 0.1 m margin and 2 m/s give 0.45 s, so 0.9 m of height
             // needs 2 m/s.
             float timeUntilClearanceReached = Mathf.Max(remainingForwardDistance/clearanceEffectiveMovementSpeed,Time.fixedDeltaTime*2f);
             float clearanceRequiredVerticalSpeed = remainingVerticalDistance/timeUntilClearanceReached;
             // This matches the route's slope at the current horizontal speed, with 10% headroom.
-            float proportionalRequiredVerticalSpeed = verticalTravelDistance/Mathf.Max(planarProgressDistance,YButtonDoubleTapWindow)*movementHorizontalSpeed*1.1f;
+            float proportionalRequiredVerticalSpeed = verticalTravelDistance/Mathf.Max(planarProgressDistance,0.35f)*movementHorizontalSpeed*1.1f;
             // The commanded speed is floored at max(0.6 × assist speed, 0.25) and capped at
             // max(2.5 × assist speed, 4 × headOffset).
             float commandedVerticalSpeed = Mathf.Max(Mathf.Max(airWalkAssistSpeed*0.6f,0.25f),Mathf.Max(clearanceRequiredVerticalSpeed,proportionalRequiredVerticalSpeed));
@@ -566,7 +566,7 @@ namespace NoClipMod
             commandedVerticalSpeed = Mathf.Min(commandedVerticalSpeed,maximumAirWalkAuthority);
 
             // Final arrival shaping: slow the vertical speed as the player nears the guide target.
-            float completionHeightRadius = Mathf.Max(footSupportDistance*1.2f,StickDeadzone);
+            float completionHeightRadius = Mathf.Max(footSupportDistance*1.2f,0.12f);
             float completionHorizontalRadius = Mathf.Max(clearanceForwardMargin*2f,0.3f);
             // Nearness reaches 1 only when the player is both vertically and horizontally at the
             // target, and it blends the speed down toward completionClampSpeed. For example,

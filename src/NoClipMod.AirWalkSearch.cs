@@ -156,7 +156,7 @@ namespace NoClipMod
                         // ground at a similar distance. Example: 1.0 away, 0.5 height change, no
                         // drift gives 1.0 + 0.01 - 0.425 = 0.585 before the forward term.
                         float score = horizontalDistanceFromBody + (absoluteHeightChange * 0.02f)
-                            + (sideOffset * 0.28f) - absoluteVerticalChange - Mathf.Min(forwardProgress, 1f) * ThumbstickInputSmoothTime;
+                            + (sideOffset * 0.28f) - absoluteVerticalChange - Mathf.Min(forwardProgress, 1f) * 0.025f;
                         // A hit on the guide's own collider within 0.14 of its stored feet height
                         // gets a penalty larger than any in-range distance. While the return guide
                         // is active, the search prefers other surfaces.
@@ -193,7 +193,7 @@ namespace NoClipMod
             int fullRangeSideSamples = Mathf.Max(6, Mathf.CeilToInt((searchDistance - hullMinimumForward) / hullStep) + 1);
             float maximumPreferredLateral = Mathf.Min(searchDistance, 1f);
             int maximumLateralSamples = Mathf.Max(
-                1, Mathf.CeilToInt((maximumPreferredLateral - hullMinimumForward) / StickDeadzone) + 1);
+                1, Mathf.CeilToInt((maximumPreferredLateral - hullMinimumForward) / 0.12f) + 1);
             int outerSideSamples = searchDistance > maximumPreferredLateral + 0.001f ? fullRangeSideSamples : 0;
             for (int headingIndex = 0; headingIndex < 36; headingIndex++)
             {
@@ -204,7 +204,7 @@ namespace NoClipMod
                     float horizontalDistance;
                     if (sampleIndex < maximumLateralSamples)
                     {
-                        horizontalDistance = hullMinimumForward + sampleIndex * StickDeadzone;
+                        horizontalDistance = hullMinimumForward + sampleIndex * 0.12f;
                     }
                     else
                     {
@@ -291,7 +291,7 @@ namespace NoClipMod
             if (runNormalOpenSurfaceScan)
                 airWalkLastOpenSurfaceScanTime = Time.time;
             int openSurfaceRadialSamples = Mathf.Clamp(
-                Mathf.CeilToInt(searchDistance / minimumGroundNormalY) + 1, 9, 20);
+                Mathf.CeilToInt(searchDistance / 0.45f) + 1, 9, 20);
             float openSurfaceBoundaryRadius = searchDistance;
             for (int headingIndex = 0; headingIndex < 24 && runNormalOpenSurfaceScan; headingIndex++)
             {
@@ -354,7 +354,7 @@ namespace NoClipMod
                             continue;
 
                         float absoluteVerticalChange = Mathf.Min(absoluteHeightChange * 0.85f, 1.25f);
-                        float score = forwardDistance + (absoluteHeightChange * 0.02f) - absoluteVerticalChange + ThumbstickInputSmoothTime;
+                        float score = forwardDistance + (absoluteHeightChange * 0.02f) - absoluteVerticalChange + 0.025f;
                         if (airWalkGuideReturnActive &&
                             candidate.collider == airWalkGuideCollider &&
                             Mathf.Abs(candidateFeetY - airWalkGuideTargetFeetY) < 0.14f)
@@ -387,7 +387,7 @@ namespace NoClipMod
                 for (int forwardSampleIndex = 0; forwardSampleIndex < 3; forwardSampleIndex++)
                 {
                     float forwardSample = forwardSampleIndex switch {
-                        0 => Mathf.Max(bodyHeight * 0.3f, YButtonDoubleTapWindow), 1 => Mathf.Max(bodyHeight * 0.6f, 0.65f), _ => Mathf.Max(bodyHeight * 0.9f, 0.95f)};
+                        0 => Mathf.Max(bodyHeight * 0.3f, 0.35f), 1 => Mathf.Max(bodyHeight * 0.6f, 0.65f), _ => Mathf.Max(bodyHeight * 0.9f, 0.95f)};
                     Vector3 forwardTop = feetPosition + Vector3.up * forwardSample;
                     RaycastHit directionalHit;
                     // Casts outward at three heights and accepts only faces whose normal y stays
@@ -458,7 +458,7 @@ namespace NoClipMod
 
                     float absoluteVerticalChange = Mathf.Min(absoluteHeightChange * 0.85f, 1.25f);
                     float score = horizontalDistanceFromBody + (absoluteHeightChange * 0.02f)
-                        + (sideOffset * 0.28f) - absoluteVerticalChange - Mathf.Min(forwardDistance, 1f) * ThumbstickInputSmoothTime - 0.035f;
+                        + (sideOffset * 0.28f) - absoluteVerticalChange - Mathf.Min(forwardDistance, 1f) * 0.025f - 0.035f;
                     if (airWalkGuideReturnActive &&
                         sampleHit.collider == airWalkGuideCollider &&
                         Mathf.Abs(candidateFeetY - airWalkGuideTargetFeetY) < 0.14f)
@@ -659,7 +659,7 @@ namespace NoClipMod
                 return velocityMagnitude;
             }
             float inputMagnitude = thumbstickInput.magnitude;
-            if (inputMagnitude > ThumbstickInputSmoothTime)
+            if (inputMagnitude > 0.025f)
             {
                 direction = GetPlanarMovementDirection();
                 return movementSpeed * Mathf.Clamp01(inputMagnitude);
@@ -680,7 +680,7 @@ namespace NoClipMod
         private bool IsGroundedForNoClipJump()
         {
             if (!noclipEnabled || jumpActive || jumpRequested || BoneLib.Player.PhysicsRig == null) return false;
-            if (Mathf.Abs(GetFeetVerticalVelocity()) > YButtonDoubleTapWindow) return false;
+            if (Mathf.Abs(GetFeetVerticalVelocity()) > 0.35f) return false;
             Transform feetTransform = GetFeetTransform();
             if (feetTransform == null || !groundMaskReady || calculatedGroundMask == 0) return false;
 
@@ -711,7 +711,7 @@ namespace NoClipMod
             // The ray starts above the feet, so ground the feet have already sunk into is still
             // found.
             float highStartLift = Mathf.Max(headToFeetDistance * 0.32f, minimumGroundDetectorNormalY);
-            float highSearchDistance = highStartLift + Mathf.Max(rayDistance, recoveryRange + minimumGroundNormalY) + footSupportDistance + 0.1f;
+            float highSearchDistance = highStartLift + Mathf.Max(rayDistance, recoveryRange + 0.45f) + footSupportDistance + 0.1f;
             RaycastHit verticalHit;
             if (!Physics.Raycast(feetPosition + Vector3.up * highStartLift, Vector3.down, out verticalHit,
                     highSearchDistance, calculatedGroundMask, QueryTriggerInteraction.Ignore)

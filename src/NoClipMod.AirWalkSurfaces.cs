@@ -35,7 +35,7 @@ namespace NoClipMod
             float smallProbeOffset = Mathf.Clamp(Mathf.Max(footSupportRadius * JumpProtectionDuration, 0.035f), 0.035f, 0.075f);
             // The outer ring radius is 1.55 times the inner one before clamping. Example: 0.05
             // gives 0.0775.
-            float largeProbeOffset = Mathf.Clamp(smallProbeOffset * 1.55f, 0.055f, StickDeadzone);
+            float largeProbeOffset = Mathf.Clamp(smallProbeOffset * 1.55f, 0.055f, 0.12f);
 
             // Index 0 is the centre, 1–8 form an inner ring of axis and diagonal points, and 9–16
             // form an outer ring. Diagonals are normalised so they sit at the same radius as the
@@ -66,7 +66,7 @@ namespace NoClipMod
             float probeStartHeight = Mathf.Max(headToFeetDistance * minimumAirWalkNormalY, minimumGroundDetectorNormalY);
             // The distance includes probeStartHeight, so the reach below the feet is the full
             // remaining range.
-            float maximumProbeDistance = probeStartHeight + Mathf.Max(rayDistance, recoveryRange + minimumGroundNormalY) + footSupportDistance + 0.1f;
+            float maximumProbeDistance = probeStartHeight + Mathf.Max(rayDistance, recoveryRange + 0.45f) + footSupportDistance + 0.1f;
             int hitCount = 0;
 
             for (int offsetIndex = 0; offsetIndex < groundProbeOffsets.Length; offsetIndex++)
@@ -172,7 +172,7 @@ namespace NoClipMod
                 if (hasStrongSupport)
                     score += 2.0f;
                 if (containsSelectedSupport)
-                    score += YButtonDoubleTapWindow;
+                    score += 0.35f;
                 // The strict comparison keeps the lower hit index on a tie, which means the
                 // earlier probe in offset order wins.
                 if (score > bestScore)
@@ -237,13 +237,13 @@ namespace NoClipMod
                 try
                 {
                     Bounds bounds = guideCollider.bounds;
-                    // The ray spans the collider's bounds, padded by StickDeadzone at both ends
+                    // The ray spans the collider's bounds, padded by 0.12 m at both ends
                     // and at least 0.25 m long, so the top is reached wherever the target point
                     // lies.
-                    float downRayStartY = bounds.max.y + StickDeadzone;
-                    float downRayEndY = bounds.min.y - StickDeadzone;
+                    float downRayStartY = bounds.max.y + 0.12f;
+                    float downRayEndY = bounds.min.y - 0.12f;
                     float maximumDownRayDistance = Mathf.Max(downRayStartY - downRayEndY, 0.25f);
-                    float supportSampleRadius = Mathf.Clamp(footSupportRadius * YButtonDoubleTapWindow, ThumbstickInputSmoothTime, 0.07f);
+                    float supportSampleRadius = Mathf.Clamp(footSupportRadius * 0.35f, 0.025f, 0.07f);
                     Vector2[] sampleOffsets = new Vector2[] { Vector2.zero, new Vector2(supportSampleRadius, 0f), new Vector2(-supportSampleRadius, 0f), new Vector2(0f, supportSampleRadius), new Vector2(0f, -supportSampleRadius) };
 
                     for (int sample = 0; sample < sampleOffsets.Length; sample++)
@@ -282,7 +282,7 @@ namespace NoClipMod
             // first qualifying hit is accepted rather than the nearest.
             int hitCount = Physics.SphereCastNonAlloc(
                 airWalkGuideTargetPoint + Vector3.up * guideSearchRange,
-                Mathf.Clamp(probeRadius, ThumbstickInputSmoothTime, 0.06f),
+                Mathf.Clamp(probeRadius, 0.025f, 0.06f),
                 Vector3.down,
                 airWalkHitBuffer,
                 guideSearchRange * 2f,
@@ -302,9 +302,9 @@ namespace NoClipMod
                     continue;
 
                 bool sameCollider = guideCollider != null && hit.collider == guideCollider;
-                bool closeToTargetHeight = Mathf.Abs(playerFeetY - airWalkGuideTargetFeetY) <= StickDeadzone;
+                bool closeToTargetHeight = Mathf.Abs(playerFeetY - airWalkGuideTargetFeetY) <= 0.12f;
                 // With no recorded collider, any surface at a matching height counts. Otherwise a
-                // different collider must lie within StickDeadzone of the recorded height.
+                // different collider must lie within 0.12 m of the recorded height.
                 if (sameCollider || guideCollider == null || closeToTargetHeight)
                     return true;
             }
@@ -366,9 +366,9 @@ namespace NoClipMod
 
             float bodyHeight = Mathf.Max(headToFeetDistance, 0.15f);
             float contactRadius = Mathf.Clamp(bodyHeight * 0.10f, 0.15f, 0.22f);
-            float maximumUpwardAlignment = Mathf.Clamp(bodyHeight * AirWalkContactRayStartHeight, 0.08f, StickDeadzone);
+            float maximumUpwardAlignment = Mathf.Clamp(bodyHeight * AirWalkContactRayStartHeight, 0.08f, 0.12f);
             float upperProbeHeight = Mathf.Max(footSupportDistance + 0.22f, 0.25f);
-            float maximumProbeDistance = upperProbeHeight + footSupportDistance + contactRadius + StickDeadzone;
+            float maximumProbeDistance = upperProbeHeight + footSupportDistance + contactRadius + 0.12f;
             float contactRayOffset = Mathf.Clamp(Mathf.Max(footSupportRadius * JumpProtectionDuration, 0.04f), 0.04f, AirWalkContactRayLength);
 
             Vector3 forward = GetPlanarLookDirection();
@@ -502,7 +502,7 @@ namespace NoClipMod
                     surfacePoint + Vector3.up * startHeight,
                     Vector3.down,
                     out centerHit,
-                    startHeight + probeSkin + StickDeadzone,
+                    startHeight + probeSkin + 0.12f,
                     calculatedGroundMask,
                     QueryTriggerInteraction.Ignore))
             {
@@ -511,7 +511,7 @@ namespace NoClipMod
             // The centre hit must face the candidate's way and lie within 70% of probeSkin of the
             // candidate point.
             if (centerHit.collider == null || centerHit.normal.y < minimumAirWalkNormalY ||
-                Vector3.Dot(centerHit.normal.normalized, surfaceNormal.normalized) < minimumGroundNormalY ||
+                Vector3.Dot(centerHit.normal.normalized, surfaceNormal.normalized) < 0.45f ||
                 Mathf.Abs(centerHit.point.y - surfacePoint.y) > probeSkin * 0.7f)
             {
                 return false;
@@ -544,7 +544,7 @@ namespace NoClipMod
                     continue;
                 }
                 if (edgeHit.collider == null || edgeHit.normal.y < minimumAirWalkNormalY ||
-                    Vector3.Dot(edgeHit.normal.normalized, surfaceNormal.normalized) < YButtonDoubleTapWindow ||
+                    Vector3.Dot(edgeHit.normal.normalized, surfaceNormal.normalized) < 0.35f ||
                     (BoneLib.Player.PhysicsRig != null && edgeHit.collider.transform.IsChildOf(BoneLib.Player.PhysicsRig.transform)))
                 {
                     continue;
@@ -663,12 +663,12 @@ namespace NoClipMod
             // Look ahead by the distance the current descent covers so a
             // supported surface is picked before the feet reach it.
             float downwardDistanceSinceFrame = (downwardSpeed * downwardSpeed) / 36f + downwardSpeed * Time.fixedDeltaTime * 2.5f;
-            float landingProbeAhead = Mathf.Clamp(Mathf.Max(0.8f, downwardDistanceSinceFrame + YButtonDoubleTapWindow), 0.8f, 30f);
+            float landingProbeAhead = Mathf.Clamp(Mathf.Max(0.8f, downwardDistanceSinceFrame + 0.35f), 0.8f, 30f);
             float probeStartHeight = Mathf.Max(footSupportDistance + 0.2f, 0.24f);
             float maxDistance = probeStartHeight + footSupportDistance + landingProbeAhead;
             float contactRayOffset = Mathf.Clamp(Mathf.Max(footSupportRadius * 0.48f, 0.035f), 0.035f, AirWalkContactRayLength);
 
-            float contactRadius = Mathf.Clamp(Mathf.Max(probeRadius * 1.5f, ThumbstickInputSmoothTime), ThumbstickInputSmoothTime, 0.06f);
+            float contactRadius = Mathf.Clamp(Mathf.Max(probeRadius * 1.5f, 0.025f), 0.025f, 0.06f);
             Vector3 forward = GetPlanarLookDirection();
             Vector3 side = Vector3.Cross(Vector3.up, forward).normalized;
             airWalkContactOffsets[0] = Vector3.zero;

@@ -117,7 +117,7 @@ namespace NoClipMod
             float inputLerpAmount = 1f - Mathf.Exp(-smoothingDelta / ThumbstickInputSmoothTime);
             thumbstickInput = Vector2.Lerp(thumbstickInput, rawInput, inputLerpAmount);
 
-            if (rawInput == Vector2.zero && thumbstickInput.magnitude < ThumbstickInputSmoothTime)
+            if (rawInput == Vector2.zero && thumbstickInput.magnitude < 0.025f)
                 thumbstickInput = Vector2.zero;
         }
 
@@ -173,7 +173,7 @@ namespace NoClipMod
             if (!wallTransferEnabled || wallTransferActive || Player.PhysicsRig == null)
                 return;
 
-            if (Mathf.Abs(GetFeetVerticalVelocity()) > YButtonDoubleTapWindow)
+            if (Mathf.Abs(GetFeetVerticalVelocity()) > 0.35f)
                 return;
 
             Transform feetTransform = GetFeetTransform();
@@ -214,7 +214,7 @@ namespace NoClipMod
             // still found.
             float rayStart = Mathf.Max(headToFeetDistance * 0.85f, 1f);
             float rayDistance = rayStart + Mathf.Max(headToFeetDistance * 2.5f, 3f);
-            float rayRadius = Mathf.Clamp(probeRadius * 1.8f, ThumbstickInputSmoothTime, 0.09f);
+            float rayRadius = Mathf.Clamp(probeRadius * 1.8f, 0.025f, 0.09f);
             Vector3 forward = currentMoveVelocity.sqrMagnitude > 0.05f
                 ? currentMoveVelocity.normalized
                 : GetPlanarLookDirection();
@@ -249,10 +249,10 @@ namespace NoClipMod
                             {
                             float previousY = squareMapPoints[index].y;
                             float heightDifference = Mathf.Abs(point.y - previousY);
-                            // Jumps larger than the deadzone blend 78% toward the new height at
+                            // Jumps larger than 0.12 m blend 78% toward the new height at
                             // once. Smaller changes use per-step exponential smoothing, so a real
                             // ledge shows up quickly while noise is damped.
-                            float sampleBlend = heightDifference > StickDeadzone
+                            float sampleBlend = heightDifference > 0.12f
                                 ? 0.78f
                                 : 1f - Mathf.Exp(-squareGroundMapSmoothing * Time.fixedDeltaTime);
                             point.y = Mathf.Lerp(
@@ -556,14 +556,14 @@ namespace NoClipMod
             if (!groundElevated && heightIsPending)
             {
                 pendingJumpPlatformHeight = groundPoint.y - smoothedGroundPoint.y;
-                pendingJumpPlatformTolerance = Mathf.Max(footSupportRadius * 1.6f, StickDeadzone);
+                pendingJumpPlatformTolerance = Mathf.Max(footSupportRadius * 1.6f, 0.12f);
             }
 
             // A normal surface step needs a larger dead zone than flat-ground sensor noise. The
             // larger value remains smooth on flat floors while rejecting tiny errors on stairs.
             float maximumStateChange = heightCanContinue
                 ? 0.035f
-                : (groundNormal.y >= 0.9995f ? ThumbstickInputSmoothTime : 0.075f);
+                : (groundNormal.y >= 0.9995f ? 0.025f : 0.075f);
             // hasSmoothedGround is required, so the very first hit always falls through to the
             // final branch and is adopted at once. A change of support collider counts as a state
             // change even on steeper normals.
@@ -708,7 +708,7 @@ namespace NoClipMod
                     float rideDescentSpeed = 0f;
                     if (planarSlopeGrounding && groundSlopeVerticalRate < -0.05f)
                     {
-                        rideDescentSpeed = Mathf.Clamp(-groundSlopeVerticalRate, YButtonDoubleTapWindow, 14f);
+                        rideDescentSpeed = Mathf.Clamp(-groundSlopeVerticalRate, 0.35f, 14f);
                     }
                     else if (releaseActiveGroundHold && pendingJumpPlatformHeight < -0.05f)
                     {
@@ -719,7 +719,7 @@ namespace NoClipMod
                             Mathf.Abs(pendingJumpPlatformHeight) * ridePlanarSpeed
                                 / Mathf.Max(pendingJumpPlatformTolerance, 0.3f),
                             0f,
-                            minimumGroundNormalY
+                            0.45f
                         );
                     }
 
@@ -827,7 +827,7 @@ namespace NoClipMod
                 float slopeFloorSpeed = groundSlopeVerticalRate * Time.fixedDeltaTime;
                 float slopeLeadCorrection = Mathf.Min(
                     rawGroundCorrection * 0.3f,
-                    Mathf.Max(slopeFloorSpeed * YButtonDoubleTapWindow, 0.003f)
+                    Mathf.Max(slopeFloorSpeed * 0.35f, 0.003f)
                 );
                 maximumCorrectionDistance = Mathf.Max(
                     maximumCorrectionDistance,

@@ -17,7 +17,7 @@ namespace NoClipMod
             // Radius cap scales with body size but never drops below 0.65; for bodyHeight = 1.8 the
             // cap is 1.26.
             float maxHorizCap = Mathf.Max(bodyHeight * 0.7f, 0.65f);
-            float verticalCushion = Mathf.Clamp(bodyHeight * 0.06f, 0.07f, StickDeadzone);
+            float verticalCushion = Mathf.Clamp(bodyHeight * 0.06f, 0.07f, 0.12f);
             try
             {
                 foreach (Hand? hand in new[] { Player.LeftHand, Player.RightHand })

@@ -96,7 +96,7 @@ namespace NoClipMod
 
                 prefWallClearance = settingsCategory.CreateEntry(
                     "WallClearance",
-                    StickDeadzone);
+                    0.12f);
 
                 prefWallScanDistance = settingsCategory.CreateEntry(
                     "WallScanDistance",
@@ -278,7 +278,7 @@ namespace NoClipMod
             bool groundNormalStable = !hasSmoothedGround || normalDot >= 0.9f;
 
             bool movingSlopeTransition =
-                planarPlayerMotion > StickDeadzone
+                planarPlayerMotion > 0.12f
                 && normal.y < 0.9995f
                 && Mathf.Abs(activeSlopeVerticalRate) > AirWalkContactRayStartHeight
                 && groundNormalStable;
@@ -364,7 +364,7 @@ namespace NoClipMod
                 stationaryLanding
                     ? (lockedToCurrentGround
                         ? 0f
-                        : YButtonDoubleTapWindow)
+                        : 0.35f)
                     : Mathf.Clamp(
                         Mathf.Max(
                             groundPointSmooth * 0.8f,
@@ -460,7 +460,7 @@ namespace NoClipMod
             float clearanceRadius = Mathf.Clamp(
                 playerCapsuleRadius * 0.55f,
                 AirWalkContactRayStartHeight,
-                StickDeadzone
+                0.12f
             );
 
             // The sphere starts at max(r, bodyHeight - r) above the feet, so its top sits at body
@@ -1000,7 +1000,7 @@ namespace NoClipMod
         /// Measures how far the enabled, solid colliders of the rig and both hands reach
         /// horizontally and upward from the feet, then pads both by contactProbe. The radius is
         /// clamped between max(capsule, 0.06) and max(bodyHeight * 0.7, 0.65). The height is at
-        /// least bodyHeight and at most bodyHeight * 1.2 + StickDeadzone.
+        /// least bodyHeight and at most bodyHeight * 1.2 + 0.12.
         /// </summary>
         private void MeasureWallTransferBodyEnvelope()
         {
@@ -1014,7 +1014,7 @@ namespace NoClipMod
             try
             {
                 float bodyHeight = Mathf.Max(headToFeetDistance, 0.15f);
-                float maxRadius = Mathf.Max(playerCapsuleRadius, bodyHeight * StickDeadzone);
+                float maxRadius = Mathf.Max(playerCapsuleRadius, bodyHeight * 0.12f);
                 float maxHeight = bodyHeight;
                 System.Collections.Generic.List<Collider> checkedColliders =
                     new System.Collections.Generic.List<Collider>();
@@ -1095,7 +1095,7 @@ namespace NoClipMod
                     bodyHeight,
                     Mathf.Min(
                         maxHeight + contactProbe,
-                        bodyHeight * 1.2f + StickDeadzone
+                        bodyHeight * 1.2f + 0.12f
                     )
                 );
             }

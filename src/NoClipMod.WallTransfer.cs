@@ -153,7 +153,7 @@ namespace NoClipMod
                     horizontalDisplacementFromGround.magnitude <= maximumStableGroundHorizontalDistance;
                 float minimumUsefulStableLiftHeight = Mathf.Max(headToFeetDistance * 0.16f, 0.22f);
                 bool beginningAscent =
-                    Mathf.Abs(currentVerticalVelocity) > minimumGroundNormalY ||
+                    Mathf.Abs(currentVerticalVelocity) > 0.45f ||
                     (hasFreshStableGround &&
                      Mathf.Abs(feetTransform.position.y - lastStableGroundFeetY) > minimumUsefulStableLiftHeight);
                 bool usedWallTransferGround = false;
