@@ -41,8 +41,8 @@ namespace NoClipMod
             bool hasMovementInput = this.thumbstickInput.sqrMagnitude > (StickDeadzone * StickDeadzone);
             bool protectedJumpCharge = this.jumpActive && Time.time < this.jumpProtectionUntil;
             // The threshold scales with body size but never drops below 0.65 m/s. For example,
-            // headOffset 1.6 and minimumAirWalkNormalY 0.7 give 1.12 m/s.
-            bool protectedAscent = verticalVelocity > Mathf.Max(0.65f, headOffset * minimumAirWalkNormalY);
+            // headOffset 2.5 gives 2.5 * 0.32 = 0.8 m/s.
+            bool protectedAscent = verticalVelocity > Mathf.Max(0.65f, headOffset * 0.32f);
 
             float closeGroundFeetY;
             bool nearGround = TryGetAirWalkGroundContact(feetPosition, out closeGroundFeetY);
@@ -127,7 +127,7 @@ namespace NoClipMod
                 // post-activation state.
                 verticalVelocity = GetFeetVerticalVelocity();
                 protectedJumpCharge = this.jumpActive && Time.time < this.jumpProtectionUntil;
-                protectedAscent = verticalVelocity > Mathf.Max(0.65f, headOffset * minimumAirWalkNormalY);
+                protectedAscent = verticalVelocity > Mathf.Max(0.65f, headOffset * 0.32f);
             }
             float landingGap;
             // This is the downward speed in m/s and is zero whenever the feet are rising.

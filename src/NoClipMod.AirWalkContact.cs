@@ -194,10 +194,10 @@ namespace NoClipMod
 
         /// <summary>
         /// Treats the candidate as the departed surface when it aligns within 0.9 and sits within
-        /// AirWalkContactRayStartHeight of the recorded plane. The exception is when both faces are
+        /// 0.045 of the recorded plane. The exception is when both faces are
         /// sloped (normal y below 0.985, about 10 degrees), the candidate is at least 0.1 m away
         /// horizontally, and it has moved vertically by at least the larger of
-        /// AirWalkContactRayStartHeight and 2.5% of headToFeetDistance. A candidate on another
+        /// 0.045 and 2.5% of headToFeetDistance. A candidate on another
         /// collider that fails the first test is never the departed surface.
         /// </summary>
         private bool IsAirWalkDepartureSurface(RaycastHit candidate)
@@ -221,12 +221,12 @@ namespace NoClipMod
 
             // A candidate on the departed plane is the same surface unless it lies
             // on a slope, away from the anchor, and has clearly risen above it.
-            if (normalAlignment >= 0.9f && departurePlaneError <= AirWalkContactRayStartHeight) {
+            if (normalAlignment >= 0.9f && departurePlaneError <= 0.045f) {
                 Vector3 horizontal = new Vector3(fromAnchor.x, 0f, fromAnchor.z);
                 bool slopedDeparture = airWalkDepartureSurfaceNormal.y < 0.985f;
                 bool slopedTarget = candidate.normal.y < 0.985f;
                 float minimumClearedHeight = Mathf.Max(
-                    AirWalkContactRayStartHeight,
+                    0.045f,
                     headToFeetDistance * 0.025f);
                 bool clearedTarget = slopedDeparture &&
                     slopedTarget &&
@@ -246,7 +246,7 @@ namespace NoClipMod
             // On the same collider, a loosely aligned continuation still counts as
             // the departed plane while its fitted height stays close to it.
             return normalAlignment >= 0.78f &&
-                departurePlaneError <= AirWalkContactRayStartHeight;
+                departurePlaneError <= 0.045f;
         }
 
         /// <summary>
@@ -366,7 +366,7 @@ namespace NoClipMod
         /// <summary>
         /// Only candidates on the current surface are rejected. A candidate is kept when both
         /// normals are sloped (y below 0.9995), they align within 0.94, and the height change
-        /// reaches the larger of minimumHeightChange and AirWalkContactRayStartHeight.
+        /// reaches the larger of minimumHeightChange and 0.045.
         /// </summary>
         private bool ShouldRejectAirWalkCurrentSurfaceTarget(
             RaycastHit candidate,
@@ -396,7 +396,7 @@ namespace NoClipMod
             float heightChange = Mathf.Abs(
                 candidate.point.y + footSupportDistance + groundClearance - feetPosition.y
             );
-            float requiredChange = Mathf.Max(minimumHeightChange, AirWalkContactRayStartHeight);
+            float requiredChange = Mathf.Max(minimumHeightChange, 0.045f);
             return !sameSlopedSupport || heightChange < requiredChange;
         }
 

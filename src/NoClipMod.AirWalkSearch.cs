@@ -48,7 +48,7 @@ namespace NoClipMod
             // Example: searchDistance 8 gives a step of 0.25 instead of 0.15.
             float directionStep = Mathf.Max(searchStep, searchDistance / 32f);
             float minimumForwardDistance = Mathf.Min(
-                Mathf.Max(footSupportRadius * 0.3f, AirWalkContactRayStartHeight), searchDistance * 0.25f);
+                Mathf.Max(footSupportRadius * 0.3f, 0.045f), searchDistance * 0.25f);
             float minimumPassingHeight = Mathf.Max(bodyHeight * 0.03f, 0.055f);
             float walkingStepDrop = Mathf.Max(bodyHeight * 0.12f, 0.2f);
             float walkingStepDepth = Mathf.Max(footSupportRadius * 0.65f, 0.08f);
@@ -395,13 +395,13 @@ namespace NoClipMod
                     if (!Physics.SphereCast(forwardTop, Mathf.Max(targetedProbeRadius, 0.055f), radialDirection,
                             out directionalHit, searchDistance, calculatedGroundMask,
                             QueryTriggerInteraction.Ignore) ||
-                        directionalHit.collider == null || directionalHit.normal.y > JumpProtectionDuration ||
+                        directionalHit.collider == null || directionalHit.normal.y > 0.4f ||
                         (BoneLib.Player.PhysicsRig != null &&
                          directionalHit.collider.transform.IsChildOf(BoneLib.Player.PhysicsRig.transform)))
                         continue;
 
                     float sideRadius = Mathf.Max(playerCapsuleRadius * 0.82f, footSupportRadius * 1.15f);
-                    float aheadDistance = Mathf.Max(targetedProbeRadius + 0.2f, sideRadius * 1.3f, minimumAirWalkNormalY);
+                    float aheadDistance = Mathf.Max(targetedProbeRadius + 0.2f, sideRadius * 1.3f, 0.32f);
                     float sampleDistance = directionalHit.distance + aheadDistance;
                     RaycastHit sampleHit;
                     // Drops a probe just past the face. It starts at least 0.5 above the top of
@@ -571,7 +571,7 @@ namespace NoClipMod
             Vector3 look = GetPlanarLookDirection();
             Vector3 side = Vector3.Cross(Vector3.up, look).normalized;
             float contactOffset = Mathf.Clamp(
-                Mathf.Max(footSupportRadius * 0.55f, 0.03f), 0.03f, AirWalkContactRayLength);
+                Mathf.Max(footSupportRadius * 0.55f, 0.03f), 0.03f, 0.085f);
             // Index 0 must stay the centre offset, because the centre flag and the 2.5 weight
             // below key on contactIndex == 0. The array needs at least nine slots.
             airWalkGroundContactOffsets[0] = Vector3.zero;
@@ -710,7 +710,7 @@ namespace NoClipMod
 
             // The ray starts above the feet, so ground the feet have already sunk into is still
             // found.
-            float highStartLift = Mathf.Max(headToFeetDistance * 0.32f, minimumGroundDetectorNormalY);
+            float highStartLift = Mathf.Max(headToFeetDistance * 0.32f, 0.34f);
             float highSearchDistance = highStartLift + Mathf.Max(rayDistance, recoveryRange + 0.45f) + footSupportDistance + 0.1f;
             RaycastHit verticalHit;
             if (!Physics.Raycast(feetPosition + Vector3.up * highStartLift, Vector3.down, out verticalHit,

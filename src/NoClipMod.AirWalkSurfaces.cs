@@ -32,7 +32,7 @@ namespace NoClipMod
             // Cross(up, forward) points to the player's right and gives the grid's second axis.
             Vector3 sideDirection = Vector3.Cross(Vector3.up, facingDirection).normalized;
             // This is the inner ring radius, always between 0.035 and 0.075 m.
-            float smallProbeOffset = Mathf.Clamp(Mathf.Max(footSupportRadius * JumpProtectionDuration, 0.035f), 0.035f, 0.075f);
+            float smallProbeOffset = Mathf.Clamp(Mathf.Max(footSupportRadius * 0.4f, 0.035f), 0.035f, 0.075f);
             // The outer ring radius is 1.55 times the inner one before clamping. Example: 0.05
             // gives 0.0775.
             float largeProbeOffset = Mathf.Clamp(smallProbeOffset * 1.55f, 0.055f, 0.12f);
@@ -63,7 +63,7 @@ namespace NoClipMod
             // hits, such as a thin ceiling bar across a doorway, are then far
             // outside the remaining ray distance instead of becoming the first
             // hit and being misread as ground.
-            float probeStartHeight = Mathf.Max(headToFeetDistance * minimumAirWalkNormalY, minimumGroundDetectorNormalY);
+            float probeStartHeight = Mathf.Max(headToFeetDistance * 0.32f, 0.34f);
             // The distance includes probeStartHeight, so the reach below the feet is the full
             // remaining range.
             float maximumProbeDistance = probeStartHeight + Mathf.Max(rayDistance, recoveryRange + 0.45f) + footSupportDistance + 0.1f;
@@ -366,10 +366,10 @@ namespace NoClipMod
 
             float bodyHeight = Mathf.Max(headToFeetDistance, 0.15f);
             float contactRadius = Mathf.Clamp(bodyHeight * 0.10f, 0.15f, 0.22f);
-            float maximumUpwardAlignment = Mathf.Clamp(bodyHeight * AirWalkContactRayStartHeight, 0.08f, 0.12f);
+            float maximumUpwardAlignment = Mathf.Clamp(bodyHeight * 0.045f, 0.08f, 0.12f);
             float upperProbeHeight = Mathf.Max(footSupportDistance + 0.22f, 0.25f);
             float maximumProbeDistance = upperProbeHeight + footSupportDistance + contactRadius + 0.12f;
-            float contactRayOffset = Mathf.Clamp(Mathf.Max(footSupportRadius * JumpProtectionDuration, 0.04f), 0.04f, AirWalkContactRayLength);
+            float contactRayOffset = Mathf.Clamp(Mathf.Max(footSupportRadius * 0.4f, 0.04f), 0.04f, 0.085f);
 
             Vector3 forward = GetPlanarLookDirection();
             Vector3 side = Vector3.Cross(Vector3.up, forward).normalized;
@@ -452,7 +452,7 @@ namespace NoClipMod
             return candidate.collider == currentSupportCollider &&
                    localHorizontal.magnitude <= 0.55f &&
                    normalAlignment >= 0.78f &&
-                   localVerticalOffset <= AirWalkContactRayStartHeight;
+                   localVerticalOffset <= 0.045f;
         }
 
 
@@ -492,7 +492,7 @@ namespace NoClipMod
             // Example: playerCapsuleRadius 0.25 and footSupportRadius 0.1 give max(0.195, 0.105) =
             // 0.195 m.
             float platformProbeRadius = Mathf.Clamp(Mathf.Max(playerCapsuleRadius * 0.78f, footSupportRadius * 1.05f), 0.09f, 0.24f);
-            float startHeight = Mathf.Max(bodyHeight * minimumGroundDetectorNormalY, 0.5f);
+            float startHeight = Mathf.Max(bodyHeight * 0.34f, 0.5f);
             float probeSkin = Mathf.Clamp(Mathf.Max(platformProbeRadius * 1.15f, bodyHeight * 0.1f), 0.14f, 0.28f);
 
             // First require the same normal near the slope point itself.
@@ -617,7 +617,7 @@ namespace NoClipMod
                 // The 370 × 34 box is centred and kept 8 px from the edges on narrow screens.
                 // Example: a width of 1920 gives x = 775.
                 Rect boxRect = new Rect(Mathf.Max(8f, (Screen.width - 370f) * 0.5f), 22f, Mathf.Min(370f, Screen.width - 16f), 34f);
-                GUI.backgroundColor = new Color(0.035f, AirWalkContactRayStartHeight, 0.055f, 0.9f);
+                GUI.backgroundColor = new Color(0.035f, 0.045f, 0.055f, 0.9f);
                 GUI.Box(boxRect, GUIContent.none);
                 // GUI colours are shared state, so they are restored after the box and again after
                 // the label.
@@ -666,7 +666,7 @@ namespace NoClipMod
             float landingProbeAhead = Mathf.Clamp(Mathf.Max(0.8f, downwardDistanceSinceFrame + 0.35f), 0.8f, 30f);
             float probeStartHeight = Mathf.Max(footSupportDistance + 0.2f, 0.24f);
             float maxDistance = probeStartHeight + footSupportDistance + landingProbeAhead;
-            float contactRayOffset = Mathf.Clamp(Mathf.Max(footSupportRadius * 0.48f, 0.035f), 0.035f, AirWalkContactRayLength);
+            float contactRayOffset = Mathf.Clamp(Mathf.Max(footSupportRadius * 0.48f, 0.035f), 0.035f, 0.085f);
 
             float contactRadius = Mathf.Clamp(Mathf.Max(probeRadius * 1.5f, 0.025f), 0.025f, 0.06f);
             Vector3 forward = GetPlanarLookDirection();

@@ -654,14 +654,14 @@ namespace NoClipMod
             // jumps upward when it gains contact, but it will not hammer tiny correction changes
             // every physics update while standing on a stabilized floor.
             float upwardCorrectionTolerance = customGrounded && planarFlatStability
-                ? Mathf.Max(groundCorrectionTolerance, AirWalkContactRayStartHeight)
+                ? Mathf.Max(groundCorrectionTolerance, 0.045f)
                 : groundCorrectionTolerance;
             float downwardCorrectionTolerance = customGrounded && planarFlatStability ? -0.105f : -0.07f;
             float surfaceContactTolerance = planarFlatStability
                 ? 0.002f
                 : Mathf.Max(headToGroundDistance * 0.008f, 0.012f);
 
-            float airborneDropGrace = Mathf.Max(headToGroundDistance * 0.36f, JumpProtectionDuration);
+            float airborneDropGrace = Mathf.Max(headToGroundDistance * 0.36f, 0.4f);
             float downwardVelocity = Mathf.Max(0f, -feetVerticalVelocity);
             float rawGroundTakeoffGrace = downwardVelocity * downwardVelocity / 36f
                 + Mathf.Max(groundCorrectionTolerance * 2f, 0.06f);
@@ -669,7 +669,7 @@ namespace NoClipMod
             // correction, so it also happens when correction is skipped.
             if (Mathf.Abs(currentGroundDelta) <= Mathf.Max(
                     headToGroundDistance * 0.055f,
-                    AirWalkContactRayLength
+                    0.085f
                 ))
             {
                 RecordStableGround(targetFeetY);
@@ -699,7 +699,7 @@ namespace NoClipMod
                 bool reachedPlatformContinuationMidpoint = currentGroundDelta
                     <= Mathf.Max(
                         headToGroundDistance * 0.24f,
-                        minimumAirWalkNormalY
+                        0.32f
                     );
 
                 if (hasContinuousPlatformContinuation && reachedPlatformContinuationMidpoint)
@@ -809,7 +809,7 @@ namespace NoClipMod
             float rawGroundCorrection = -currentGroundDelta;
             float targetCorrectionTolerance = planarFlatStability
                 ? 0.0025f
-                : AirWalkActualContactTolerance;
+                : 0.018f;
             float maximumCorrectionDistance = Mathf.Min(
                 correctionSpeed * Time.fixedDeltaTime,
                 targetCorrectionTolerance
@@ -856,7 +856,7 @@ namespace NoClipMod
                     groundAppliedCorrectionSpeed,
                     requestedCorrectionSpeed,
                     ref groundAppliedCorrectionSpeedVelocity,
-                    AirWalkContactRayStartHeight,
+                    0.045f,
                     36f,
                     fixedDeltaTime
                 );
@@ -972,7 +972,7 @@ namespace NoClipMod
             float auxiliaryProbeRadius = Mathf.Clamp(
                 Mathf.Max(footSupportRadius * 0.55f, 0.03f),
                 0.03f,
-                AirWalkContactRayLength
+                0.085f
             );
             float auxiliaryForwardSpacing = auxiliaryProbeRadius;
             float auxiliarySideSpacing = auxiliaryProbeRadius;

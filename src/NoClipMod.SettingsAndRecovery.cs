@@ -280,17 +280,17 @@ namespace NoClipMod
             bool movingSlopeTransition =
                 planarPlayerMotion > 0.12f
                 && normal.y < 0.9995f
-                && Mathf.Abs(activeSlopeVerticalRate) > AirWalkContactRayStartHeight
+                && Mathf.Abs(activeSlopeVerticalRate) > 0.045f
                 && groundNormalStable;
 
-            // Never more than 0.075 and never less than AirWalkContactRayStartHeight, so the
+            // Never more than 0.075 and never less than 0.045, so the
             // still-ground blend only covers a few centimetres.
             float stillGroundSurfaceTolerance =
                 Mathf.Clamp(Mathf.Max(
-                        AirWalkContactRayStartHeight,
+                        0.045f,
                         footSupportRadius * 0.55f
                     ),
-                    AirWalkContactRayStartHeight,
+                    0.045f,
                     0.075f);
 
             // On near-flat ground (normal.y at least 0.97) while moving, small height noise is
@@ -459,7 +459,7 @@ namespace NoClipMod
 
             float clearanceRadius = Mathf.Clamp(
                 playerCapsuleRadius * 0.55f,
-                AirWalkContactRayStartHeight,
+                0.045f,
                 0.12f
             );
 
@@ -826,7 +826,7 @@ namespace NoClipMod
 
             float clearanceRadius = Mathf.Clamp(
                 playerCapsuleRadius * 0.5f,
-                AirWalkContactRayStartHeight,
+                0.045f,
                 0.1f
             );
 
@@ -1077,9 +1077,9 @@ namespace NoClipMod
                 }
 
                 float contactProbe = Mathf.Clamp(
-                    bodyHeight * AirWalkContactRayStartHeight,
+                    bodyHeight * 0.045f,
                     0.055f,
-                    AirWalkContactRayLength);
+                    0.085f);
                 float radiusCap = Mathf.Max(
                     bodyHeight * 0.7f,
                     0.65f
