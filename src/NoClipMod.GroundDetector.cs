@@ -207,9 +207,8 @@ namespace NoClipMod
             if (!squareGroundMapEnabled || !groundDetectorEnabled || !groundMaskReady || calculatedGroundMask == 0)
                 return;
 
-            const int sampleCounts = 5;
             float halfSize = Mathf.Clamp(squareGroundMapSize, 0.75f, 5f) * 0.5f;
-            float spacing = (halfSize * 2f) / (sampleCounts - 1);
+            float spacing = (halfSize * 2f) / (SquareMapSideCount - 1);
             // Rays start well above the feet and reach far enough below them that lower ledges are
             // still found.
             float rayStart = Mathf.Max(headToFeetDistance * 0.85f, 1f);
@@ -220,11 +219,11 @@ namespace NoClipMod
                 : GetPlanarLookDirection();
             Vector3 side = Vector3.Cross(Vector3.up, forward).normalized;
 
-            for (int z = 0; z < sampleCounts; z++)
+            for (int z = 0; z < SquareMapSideCount; z++)
             {
-                for (int x = 0; x < sampleCounts; x++)
+                for (int x = 0; x < SquareMapSideCount; x++)
                 {
-                    int index = z * sampleCounts + x;
+                    int index = z * SquareMapSideCount + x;
                     float sideOffset = -halfSize + x * spacing;
                     float forwardOffset = -halfSize + z * spacing;
                     Vector3 sampleOrigin = feetPosition + side * sideOffset + forward * forwardOffset

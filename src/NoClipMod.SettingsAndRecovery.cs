@@ -756,7 +756,7 @@ namespace NoClipMod
 
             // At most two forced re-enables per window. The counter resets only when the state is
             // captured or rebound.
-            if (controllerRigRecoveryAttempts >= 2)
+            if (controllerRigRecoveryAttempts >= MaximumControllerRigRecoveryAttempts)
             {
                 return;
             }
