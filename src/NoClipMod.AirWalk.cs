@@ -596,12 +596,12 @@ namespace NoClipMod
             airWalkGuideLastPosition = feetPosition;
 
             // Vertical band from START point to HIT point.
-            float boxTargetY = Mathf.Lerp(airWalkGuideReturnPoint.y,airWalkGuideTargetFeetY,airWalkGuideProgress);
+            float routeTargetY = Mathf.Lerp(airWalkGuideReturnPoint.y,airWalkGuideTargetFeetY,airWalkGuideProgress);
 
             // The smooth time is clamped to 0.1–0.4 s, and the smoothing speed is capped at the
             // commanded speed.
             float minimumSmoothTime = Mathf.Clamp(airWalkTargetSmoothTime,0.1f,0.4f);
-            airWalkSmoothedTargetY = Mathf.SmoothDamp(airWalkSmoothedTargetY,boxTargetY,ref airWalkTargetVelocity,minimumSmoothTime,commandedVerticalSpeed,Time.fixedDeltaTime);
+            airWalkSmoothedTargetY = Mathf.SmoothDamp(airWalkSmoothedTargetY,routeTargetY,ref airWalkTargetVelocity,minimumSmoothTime,commandedVerticalSpeed,Time.fixedDeltaTime);
             ApplyAirWalkHeightCorrection(feetPosition.y,this.airWalkSmoothedTargetY,verticalVelocity,headOffset,commandedVerticalSpeed);
         }
 

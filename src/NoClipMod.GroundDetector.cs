@@ -839,13 +839,13 @@ namespace NoClipMod
             // Only small corrections (0.055 or less) on flat, non-slope ground without a released
             // hold go through SmoothDamp. There the speed ramps instead of jumping, and the result
             // is capped by the raw gap so it never overshoots.
-            bool smoothGroundArcHasContact = !planarFlatStability
+            bool useSmoothedCorrection = !planarFlatStability
                 && !planarSlopeGrounding
                 && !releaseActiveGroundHold
                 && groundNormal.y >= 0.97f
                 && rawGroundCorrection <= 0.055f;
 
-            if (smoothGroundArcHasContact && observedGroundCorrection > 0.00001f)
+            if (useSmoothedCorrection && observedGroundCorrection > 0.00001f)
             {
                 // SmoothDamp derives speed from this request, removing constant-acceleration
                 // lag without adding a separate overlap or launching from a held threshold.
